@@ -1,0 +1,16 @@
+using LibreHardwareMonitor.Hardware;
+
+/// <summary>Обходит иерархию LibreHardwareMonitor (Accept-паттерн). Вынесен
+/// отдельно, чтобы Program.cs оставался скриптом верхнего уровня — в нём
+/// классы не объявляются.</summary>
+sealed class LhmVisitor : IVisitor
+{
+    public void VisitComputer(IComputer c) => c.Traverse(this);
+    /// <summary>
+    /// Update is needed before sensors report values; sub-hardware is visited recursively, and
+    /// sensors themselves need no visit.
+    /// </summary>
+    public void VisitHardware(IHardware h) { h.Update(); foreach (var s in h.SubHardware) s.Accept(this); }
+    public void VisitSensor(ISensor s) { }
+    public void VisitParameter(IParameter p) { }
+}
