@@ -26,7 +26,7 @@ public static class CodeSignPin
 
     /// <summary>
     /// Лист — НАШ (закреплённый) и цепочка из него доходит до ЗАКРЕПЛЁННОГО корня через
-    /// CustomRootTrust. Windows-хранилище «Доверенные корневые центры сертификации» НЕ запрашивается.
+    /// ExtraStore; вершина цепочки сверяется с закреплённым отпечатком корня.
     /// </summary>
     public static bool LeafIsOurs(X509Certificate2? leaf, X509Certificate2? root, out string why)
     {
@@ -37,8 +37,8 @@ public static class CodeSignPin
             why = $"подписан чужим сертификатом {leaf.Thumbprint}";
             return false;
         }
-        // Supplying the root is not enough on its own. It must be the pinned root, because it
-        // becomes the only trust anchor for the chain built below.
+        // Supplying the root is not enough on its own. It must be the pinned root, because the
+        // chain built below must end at it.
         if (root == null || !SameThumbprint(root.Thumbprint, RootThumbprint))
         {
             why = "нет закреплённого корня BRITEREX";
@@ -57,17 +57,15 @@ public static class CodeSignPin
         }
         if (!codeSigning) { why = "сертификат не для подписи кода"; return false; }
 
-        // Цепочка доверия ТОЛЬКО до закреплённого корня, без запроса/скачивания Windows-хранилища.
+        // Цепочка доверия ТОЛЬКО до закреплённого корня.
         try
         {
             using var chain = new X509Chain();
-            // CustomRootTrust makes the pinned root the only anchor. Revocation checks and
-            // downloads are off, so Build needs no network and depends only on the certificates
-            // given here.
-            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-            chain.ChainPolicy.CustomTrustStore.Add(root);
+            // The pinned root is given as an extra store and an unknown root is allowed; revocation
+            // checks are off. The chain's top is then compared with the pin below.
+            chain.ChainPolicy.ExtraStore.Add(root);
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            chain.ChainPolicy.DisableCertificateDownloads = true;
             if (!chain.Build(leaf))
             {
                 var names = new List<string>();

@@ -48,7 +48,7 @@ public static class ForkBranch
         if (packToId.TryGetValue(key, out var id)) return id;
         // The "velvero-" prefix is case sensitive; the shorter key is tried only after the full key
         // has no match.
-        if (key.StartsWith("velvero-") && packToId.TryGetValue(key.Substring(4), out id)) return id;
+        if (key.StartsWith("velvero-") && packToId.TryGetValue(key.Substring("velvero-".Length), out id)) return id;
         return null;
     }
 

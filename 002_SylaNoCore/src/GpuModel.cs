@@ -71,8 +71,8 @@ public static class GpuNames
     static readonly HashSet<string> Noise = new() { "nvidia", "amd", "intel", "geforce", "radeon", "graphics", "gpu", "tm", "r", "laptop", "corporation" };
     public static int MatchScore(string a, string b)
     {
-        var ta = new HashSet<string>(Tok.Matches((a ?? "").ToLowerInvariant()).Select(m => m.Value).Where(t => !Noise.Contains(t)));
-        var tb = new HashSet<string>(Tok.Matches((b ?? "").ToLowerInvariant()).Select(m => m.Value).Where(t => !Noise.Contains(t)));
+        var ta = new HashSet<string>(Tok.Matches((a ?? "").ToLowerInvariant()).Cast<Match>().Select(m => m.Value).Where(t => !Noise.Contains(t)));
+        var tb = new HashSet<string>(Tok.Matches((b ?? "").ToLowerInvariant()).Cast<Match>().Select(m => m.Value).Where(t => !Noise.Contains(t)));
         return ta.Count(tb.Contains);
     }
 

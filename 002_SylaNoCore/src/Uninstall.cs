@@ -94,7 +94,7 @@ public static class Uninstaller
 /// <summary>Значения записи программы в разделе Uninstall реестра (список «Установка и удаление программ»).</summary>
 public static class UninstallRegistryInfo
 {
-    public const string KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\BRITEREX";
+    public const string SubKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\BRITEREX";
     public const string DisplayName = "BRITEREX Живые обои";
 
     public static IReadOnlyDictionary<string, object> BuildValues(
