@@ -253,7 +253,7 @@ internal static class GpuMonitor
         // датчики температуры: матчим с адаптерами по НАЗВАНИЮ — на разных машинах набор и порядок разные
         if (lhmGpus != null && lhmGpus.Count > 0)
         {
-            var sel = lhmGpus.Select(g => (g.Name, g.Type)).ToList();
+            var sel = lhmGpus.Select(g => (g.Type, g.Name)).ToList();
             int[] map = GpuNames.MatchSensors(adapters, sel);
             for (int i = 0; i < map.Length; i++) if (map[i] >= 0) adapters[i].Temp = lhmGpus[map[i]].Temp;
         }

@@ -424,7 +424,7 @@ internal sealed partial class Program
         var opLbl = new Label { Left = 80, Top = 64, Width = 250, ForeColor = MUTE, Text = "Непрозрачность: " + curOp + "%" };
         // Opacity is clamped to 5..100 to match the slider range; assigning an out-of-range Value
         // would throw.
-        var opSlider = new TrackBar { Left = 80, Top = 86, Width = 336, Minimum = 5, Maximum = 100, TickFrequency = 10, Value = Math.Clamp(curOp, 5, 100) };
+        var opSlider = new TrackBar { Left = 80, Top = 86, Width = 336, Minimum = 5, Maximum = 100, TickFrequency = 10, Value = Math.Min(Math.Max(curOp, 5), 100) };
         custPanel.Controls.Add(opLbl); custPanel.Controls.Add(opSlider);
         f.Controls.Add(custPanel);
         y += 136;

@@ -96,7 +96,7 @@ sealed partial class Program
     /// Settings open in the native window when the config flag "uiClassic" is set or when
     /// _ui/index.html is absent, so a partial content install still gets a working window.
     /// </summary>
-    static bool UiClassic => CfgBool(ReadConfig(), "uiClassic") || !File.Exists(Path.Combine(CONTENT, "_ui", "index.html"));
+    static bool UiClassic => CfgBool(ReadConfig(), "uiClassic", false) || !File.Exists(Path.Combine(CONTENT, "_ui", "index.html"));
 
     static void ShowSettings() => ShowSettings(null);
 
@@ -330,7 +330,7 @@ sealed partial class Program
             var n = themes.Count(t => t.Category == kv.Key);
             if (n > 0) cats.Add(new JsonObject { ["id"] = kv.Key, ["label"] = kv.Value, ["count"] = n });
         }
-        var prev = CfgStr(cfg, "prevWallpaper");
+        var prev = CfgStr(cfg, "prevWallpaper", "");
         // A previous wallpaper is offered only when it differs from the current one and is still
         // installed.
         ThemeInfo prevTheme = string.IsNullOrEmpty(prev) || prev == current

@@ -189,7 +189,7 @@ internal sealed partial class Program
 
         // полоска «Перезапустить»
         ui.restartNote = new Label { Left = 28, Top = ui.body.Height - 46, Width = 380, Height = 36, ForeColor = Color.FromArgb(255, 178, 74), Visible = false, Text = "Это изменение заработает после перезапуска обоев.", TextAlign = ContentAlignment.MiddleLeft };
-        ui.restartBtn = StyledButton("Перезапустить обои", accent: true);
+        ui.restartBtn = StyledButton("Перезапустить обои", primary: true);
         ui.restartBtn.SetBounds(ui.body.Width - 228, ui.body.Height - 50, 200, 38);
         ui.restartBtn.Visible = false;
         ui.restartBtn.Click += (_, _) => RestartEngine();
@@ -209,7 +209,7 @@ internal sealed partial class Program
         ui.curMeta = new Label { Left = metaX, Top = GetPanelHeight(s1) + 28, Width = metaW, Height = 40, ForeColor = MUTE, Font = new Font("Segoe UI", 8.5f) };
         s1.Controls.Add(ui.curName);
         s1.Controls.Add(ui.curMeta);
-        var openCat = StyledButton("Каталог обоев…", accent: true);
+        var openCat = StyledButton("Каталог обоев…", primary: true);
         openCat.SetBounds(metaX, GetPanelHeight(s1) + 86, Math.Min(200, metaW), 40);
         openCat.Click += (_, _) => ShowCatalogClassic(null);
         s1.Controls.Add(openCat);
@@ -269,7 +269,7 @@ internal sealed partial class Program
         y = ui.AddTextRow(s6, $"Версия {AppVersion}", "Обновления проверяются автоматически при запуске.", 200);
         var updBtn = StyledButton("Проверить обновления");
         updBtn.SetBounds(s6.Width - 28 - 200 - 18, GetPanelHeight(s6) - 2, 200, 36);
-        updBtn.Click += async (_, _) => await CheckUpdate(manual: true);
+        updBtn.Click += async (_, _) => await CheckUpdate(interactive: true);
         s6.Controls.Add(updBtn);
         AddPanelHeight(s6, Math.Max(y, 36) + 20);
         y = ui.AddTextRow(s6, "Папка с темами", "Для своих картинок и тем.", 200);

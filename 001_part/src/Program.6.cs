@@ -138,9 +138,9 @@ internal sealed partial class Program
                 });
             }
 
-            // Uptime is read from TickCount64, which is milliseconds since the system booted, not
-            // since this process started.
-            var up = TimeSpan.FromMilliseconds(Environment.TickCount64);
+            // Uptime is read from the Stopwatch timestamp (the performance counter), which counts
+            // from the system boot, not from this process start.
+            var up = TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
             var r = new JsonObject();
             r["light"] = light.ToString().ToLowerInvariant();
             r["headline"] = HealthAdvice.Headline(light);
@@ -410,7 +410,8 @@ internal sealed partial class Program
                         if (File.Exists(src))
                         {
                             Directory.CreateDirectory(reserve);
-                            File.Move(src, Path.Combine(reserve, file), true);
+                            File.Delete(Path.Combine(reserve, file));
+                            File.Move(src, Path.Combine(reserve, file));
                         }
                     }
                     catch { }

@@ -290,7 +290,7 @@ internal sealed partial class Program
                 DateTimeOffset? atTime = ls != null && DateTimeOffset.TryParse((string?)ls["ts"] ?? "", out at) ? at : (DateTimeOffset?)null;
                 string? why = null;
                 if (UpdatePolicy.ShouldSkipAutoUpdate(latestStr, (string?)ls?["version"] ?? "", (string?)ls?["result"] ?? "",
-                        atTime, DateTimeOffset.UtcNow, UPDATE_BACKOFF, ref why))
+                        atTime, DateTimeOffset.UtcNow, UPDATE_BACKOFF, out why))
                 {
                     Log("обновление: авто-попытка пропущена (бэк-офф) — " + why);
                     return;
@@ -356,7 +356,7 @@ internal sealed partial class Program
                             return;
                         }
                 // Overwrite is on, so files already in CONTENT are replaced in place.
-                ZipFile.ExtractToDirectory(zip, CONTENT, true);
+                using (var za = ZipFile.OpenRead(zip)) za.ExtractToDirectory(CONTENT, true);
                 File.Delete(zip);
                 Log("content sha256 ок: " + actual);
                 // Cached web content is cleared before navigating again, so the page loads the new

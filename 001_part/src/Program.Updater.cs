@@ -561,7 +561,7 @@ partial class Program
         // that is null. The sensor temperature is used only when there are no adapters.
         double? gpuTemp = GpuMonitor.Adapters.Count > 0 ? GpuMonitor.ActiveAdapter?.Temp : gpuTempSensor;
         var mem = new Native.MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<Native.MEMORYSTATUSEX>() };
-        Native.GlobalMemoryStatusEx(ref mem);
+        try { Native.GlobalMemoryStatusEx(ref mem); } catch { }
         // Dividing by 1073741824 (2^30) gives GiB. For example, 17179869184 bytes gives 16.0.
         double totalGb = mem.ullTotalPhys / 1073741824.0;
         double usedGb = (mem.ullTotalPhys - mem.ullAvailPhys) / 1073741824.0;

@@ -152,9 +152,7 @@ internal sealed partial class Program
             File.WriteAllBytes(tgzPath, http.GetByteArrayAsync(RUNTIME_URL).GetAwaiter().GetResult());
             var rtDir = System.IO.Path.Combine(BASE, "runtime");
             Directory.CreateDirectory(rtDir);
-            using (var fs = File.OpenRead(tgzPath))
-            using (var gz = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Decompress))
-                System.Formats.Tar.TarFile.ExtractToDirectory(gz, rtDir, overwriteFiles: true);
+            if (Run("tar", "-xzf", tgzPath, "-C", rtDir) != 0) throw new IOException("tar не распаковал " + tgzPath);
             File.Delete(tgzPath);
             Log("runtime extracted to " + rtDir);
         }
@@ -537,7 +535,7 @@ internal sealed partial class Program
         }
         catch (System.Exception e) { Log("EnsureContent: не прочитан встроенный content.zip: " + e.Message); return; }
         string stamp = "";
-        try { stamp = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(zip)).Substring(0, 16); } catch { }
+        try { stamp = UpdateIntegrity.Sha256Hex(zip).Substring(0, 16); } catch { }
         string cur = null;
         try { if (File.Exists(ContentStampPath)) cur = File.ReadAllText(ContentStampPath); } catch { }
         if (!ContentStamp.NeedsRefresh(has, cur, stamp)) return;
