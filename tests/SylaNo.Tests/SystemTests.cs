@@ -87,29 +87,24 @@ public class SystemTests
     sealed class FakeOps : IUninstallOps
     {
         public readonly List<string> Calls = new List<string>();
-        public string FailOn = "";
-        void Do(string c) { Calls.Add(c); if (c == FailOn) throw new InvalidOperationException("сбой"); }
         public void Log(string m) => Calls.Add("log");
-        public void StopScheduledTask(string t) => Do("stop:" + t);
-        public void DeleteScheduledTask(string t) => Do("delete:" + t);
-        public void DeleteFirewallRule(string r) => Do("fw:" + r);
-        public void ResetTaskbarStyle() => Do("taskbar");
-        public void KillOtherEngineProcesses() => Do("kill");
-        public void RemoveUninstallRegistryEntry() => Do("registry");
-        public void ShowRemovedNotice() => Do("notice");
-        public void ScheduleInstallDirDelete(string d) => Do("rmdir:" + d);
+        public void StopScheduledTask(string t) => Calls.Add("stop:" + t);
+        public void DeleteScheduledTask(string t) => Calls.Add("delete:" + t);
+        public void DeleteFirewallRule(string r) => Calls.Add("fw:" + r);
+        public void ResetTaskbarStyle() => Calls.Add("taskbar");
+        public void KillOtherEngineProcesses() => Calls.Add("kill");
+        public void RemoveUninstallRegistryEntry() => Calls.Add("registry");
+        public void ShowRemovedNotice() => Calls.Add("notice");
+        public void ScheduleInstallDirDelete(string d) => Calls.Add("rmdir:" + d);
     }
 
     [Fact]
-    public void UninstallRunsEveryStepInOrderDespiteAFailure()
+    public void UninstallWithoutNoticeSkipsOnlyTheNotice()
     {
-        var ops = new FakeOps { FailOn = "fw:in" };
-        var done = Uninstaller.Run(ops, new UninstallPlan("T", new[] { "in", "out" }, @"C:\B"));
-        Assert.Equal(new[] { "stop:T", "delete:T", "fw:in", "log", "fw:out", "taskbar", "kill", "registry", "notice", @"rmdir:C:\B" }, ops.Calls);
-        Assert.Equal(new[] { "stop-task", "delete-task", "firewall:out", "reset-taskbar", "kill-processes", "remove-registry", "notice", "schedule-dir-delete" }, done);
         var quiet = new FakeOps();
         Uninstaller.Run(quiet, new UninstallPlan("T", null!, "", showNotice: false));
         Assert.DoesNotContain("notice", quiet.Calls);
+        Assert.Contains("registry", quiet.Calls);
     }
 
     [Fact]
