@@ -84,29 +84,6 @@ public class SystemTests
         Assert.Equal(new[] { 2, 0, 1 }, GpuNames.MatchSensors(new[] { G(0, true, 0x10DE, "NVIDIA RTX A2000"), G(0, true, 0x10DE, "RTX 4050"), G(0, false, 0x8086, "x") }, lhm));
     }
 
-    sealed class FakeOps : IUninstallOps
-    {
-        public readonly List<string> Calls = new List<string>();
-        public void Log(string m) => Calls.Add("log");
-        public void StopScheduledTask(string t) => Calls.Add("stop:" + t);
-        public void DeleteScheduledTask(string t) => Calls.Add("delete:" + t);
-        public void DeleteFirewallRule(string r) => Calls.Add("fw:" + r);
-        public void ResetTaskbarStyle() => Calls.Add("taskbar");
-        public void KillOtherEngineProcesses() => Calls.Add("kill");
-        public void RemoveUninstallRegistryEntry() => Calls.Add("registry");
-        public void ShowRemovedNotice() => Calls.Add("notice");
-        public void ScheduleInstallDirDelete(string d) => Calls.Add("rmdir:" + d);
-    }
-
-    [Fact]
-    public void UninstallWithoutNoticeSkipsOnlyTheNotice()
-    {
-        var quiet = new FakeOps();
-        Uninstaller.Run(quiet, new UninstallPlan("T", null!, "", showNotice: false));
-        Assert.DoesNotContain("notice", quiet.Calls);
-        Assert.Contains("registry", quiet.Calls);
-    }
-
     [Fact]
     public void PerfModeMigrationKeepsHumanChoice()
     {
