@@ -8,7 +8,8 @@ namespace SylaNo.Core;
 
 public static class ConfigText
 {
-    /// <summary>Удаляет //-комментарии ПОСТРОЧНО: всё от первого // до конца строки.</summary>
+    /// <summary>Удаляет //-комментарии ПОСТРОЧНО: всё от первого // вне JSON-строки до конца строки
+    /// (https:// внутри "…" остаётся).</summary>
     public static string StripComments(string? s)
     {
         // Null input gives an empty string, so callers can pass it to the JSON parser without a
@@ -19,8 +20,16 @@ public static class ConfigText
         // \n". Any '\r' before the split stays in the text.
         foreach (var line in s.Split('\n'))
         {
-            // The cut is made at the first "//" on the line, whatever comes before it.
-            var i = line.IndexOf("//", StringComparison.Ordinal);
+            // The cut is made at the first "//" outside a string; inside one, '\' skips the next
+            // character, so an escaped quote does not end it.
+            int i = -1;
+            bool inString = false;
+            for (int j = 0; j < line.Length && i < 0; j++)
+            {
+                if (inString) { if (line[j] == '\\') j++; else if (line[j] == '"') inString = false; }
+                else if (line[j] == '"') inString = true;
+                else if (line[j] == '/' && j + 1 < line.Length && line[j + 1] == '/') i = j;
+            }
             sb.Append(i >= 0 ? line.Substring(0, i) : line).Append('\n');
         }
         return sb.ToString();

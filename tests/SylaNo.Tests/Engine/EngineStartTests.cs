@@ -59,6 +59,35 @@ public sealed class EngineStartTests
     }
 
     [Fact]
+    public void UrlInConfigSurvivesCommentStripping()
+    {
+        Directory.CreateDirectory(S("BASE"));
+        File.WriteAllText(S("ConfigPath"), "{\n  \"updateUrl\": \"http://127.0.0.1:8000/update.json\",  // свой сервер\n"
+            + "  \"note\": \"a \\\" // b\",\n  \"showTemp\": false // плитка\n}\n");
+
+        Assert.Equal("http://127.0.0.1:8000/update.json", S("UPDATE_URL"));
+        var cfg = Cfg();
+        Assert.Equal("a \" // b", (string)cfg["note"]!);
+        Assert.False((bool)cfg["showTemp"]!);
+    }
+
+    [Fact]
+    public void NewsSeenFromSettingsPageIsSaved()
+    {
+        Directory.CreateDirectory(S("BASE"));
+        EngineBase.Call("EnsureConfig");
+        EngineBase.Set("newsItems", new JsonArray(new JsonObject { ["id"] = "n1" }, new JsonObject { ["id"] = "n2" }));
+        try
+        {
+            Assert.Equal(2, (int)EngineBase.Call("NewsUnseen")!);
+            EngineBase.Call("OnUiMessage", null, new CoreWebView2WebMessageReceivedEventArgs("{\"k\":\"act\",\"name\":\"newsSeen\"}"));
+            Assert.Equal(new[] { "n1", "n2" }, ((JsonArray)Cfg()["newsSeen"]!).Select(x => (string)x!));
+            Assert.Equal(0, (int)EngineBase.Call("NewsUnseen")!);
+        }
+        finally { EngineBase.Set("newsItems", new JsonArray()); }
+    }
+
+    [Fact]
     public async Task SettingsPatchPassesUiKeysAndAsksForRestart()
     {
         Directory.CreateDirectory(S("BASE"));
