@@ -259,7 +259,7 @@ internal sealed partial class Program
             GpuModeIndex((string)(cfg["gpuMode"] ?? "auto")!), ui.SetGpuMode, 250);
 
         // Система
-        var s6 = ui.AddPage("", null);
+        var s6 = ui.AddPage("Система", null);
         var auto = AutostartEnabled();
         ui.AddToggle(s6, "Запускать вместе с Windows", auto is null ? "Задача автозапуска не найдена — переустановите программу." : "Обои появятся сами после входа в систему.",
             auto ?? false, v =>

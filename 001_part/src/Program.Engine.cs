@@ -22,7 +22,7 @@ internal sealed partial class Program
     const string TASK_MARKER = "BRITEREX-TASK-V2";
     const string SHOP_SITE = "https://briterex.ru";
     const string SHOP_PHONE = "+7 (900) 000-00-00";
-    const string SHOP_ADDR = "г. Примерный, ул. Образцовая, 1 · ежедн. 11:00–20:00";
+    const string SHOP_ADDR = "Город, ул. Примерная, 1 · ежедн. 11:00–20:00";
     const string CODESIGN_ROOT_THUMBPRINT = CodeSignPin.RootThumbprint;
     const string RUNTIME_URL = "https://briterex.ru/wallpaper/webview2-runtime.tgz";
     // Сервер обновлений и новостей можно сменить ключами updateUrl/newsUrl в config.json.
@@ -216,21 +216,7 @@ internal sealed partial class Program
         }
         catch (Exception ex) { Log("crash.flag: " + ex.Message); }
 
-        try { EnsureContent(); }
-        catch (Exception ex) { Log("EnsureContent: " + ex.Message); }
-        EnsureThirdPartyNotices();
-        EnsureCredits();
-        try { EnsureConfig(); }
-        catch (Exception ex) { Log("EnsureConfig: " + ex.Message); }
-        EnsureConfigV15();
-        var cfg = ReadConfig();
-        if (QualityPolicy.Migrate(cfg))
-        {
-            WriteConfig(cfg);
-            Log("config: режим качества " + cfg[QualityPolicy.Key]);
-        }
-        MigrateFromForkIfNeeded(InstalledExeVersion(), "старт");
-        FinishForkWallpaper();
+        PrepareContentAndConfig();
         RemoveOurTrustCerts("старт");
         VerifyPendingUpdateOnStartup();
         RepairAutostartTaskIfNeeded();
@@ -285,6 +271,27 @@ internal sealed partial class Program
         if (!intentionalExit) Log("цикл сообщений окончен без команды выхода");
         Cleanup();
         Log("==== движок остановлен");
+    }
+
+    // Данные движка до окна: переход с ветки 2.7, контент, лицензии, config и обои ветки 2.7.
+    static void PrepareContentAndConfig()
+    {
+        // Ветка 2.7 уносит свои папки (_ui, _core) и штамп — наш контент раскладывается после неё.
+        MigrateFromForkIfNeeded(InstalledExeVersion(), "старт");
+        try { EnsureContent(); }
+        catch (Exception ex) { Log("EnsureContent: " + ex.Message); }
+        EnsureThirdPartyNotices();
+        EnsureCredits();
+        try { EnsureConfig(); }
+        catch (Exception ex) { Log("EnsureConfig: " + ex.Message); }
+        EnsureConfigV15();
+        var cfg = ReadConfig();
+        if (QualityPolicy.Migrate(cfg))
+        {
+            WriteConfig(cfg);
+            Log("config: режим качества " + cfg[QualityPolicy.Key]);
+        }
+        FinishForkWallpaper();
     }
 
     static void OnFormShown(object sender, EventArgs e)

@@ -58,12 +58,13 @@ internal sealed partial class Program
         // ошибка пишется в журнал один раз на запуск стиля, а не на каждый тик таймера
         static bool failLogged;
 
-        /// <summary>Применить и держать: таймер каждые полсекунды ставит стиль заново.</summary>
+        /// <summary>Применить и держать: таймер каждые полсекунды ставит стиль заново.
+        /// Ошибка первого применения уходит вызывающему (он выключает пресет).</summary>
         public static void Start(Preset p)
         {
             active = p;
             failLogged = false;
-            Apply(p);
+            Apply(p, throwToCaller: true);
             keepTimer ??= new System.Threading.Timer(_ => { var a = active; if (a != null) Apply(a); }, null, 500, 500);
         }
 
@@ -83,7 +84,7 @@ internal sealed partial class Program
         }
 
         /// <summary>Один раз поставить пресет на все панели задач (Off — стандартный вид).</summary>
-        public static void Apply(Preset p)
+        public static void Apply(Preset p, bool throwToCaller = false)
         {
             try
             {
@@ -108,7 +109,7 @@ internal sealed partial class Program
                 }
                 finally { Marshal.FreeHGlobal(mem); }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!throwToCaller)
             {
                 if (!failLogged) { failLogged = true; Log("TaskbarStyle.Apply: " + ex.Message); }
             }

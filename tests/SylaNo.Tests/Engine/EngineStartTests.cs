@@ -44,6 +44,31 @@ public sealed class EngineStartTests
     }
 
     [Fact]
+    public void ForkContentIsMovedAsideBeforeOurContentIsLaidOut()
+    {
+        string content = S("CONTENT"), cwd = Environment.CurrentDirectory;
+        string programFiles = Path.Combine(EngineBase.DataHome, "pf");       // ProgramFiles в Mono — "", путь от текущей папки
+        Directory.CreateDirectory(Path.Combine(programFiles, "NetFix"));
+        EngineBase.Call("EnsureContent");
+        File.WriteAllText(Path.Combine(content, "_ui", "detail.html"), "ветка 2.7");
+        EngineBase.Set("selftestDir", programFiles);                         // без задачи автозапуска и реестра
+        try
+        {
+            Environment.CurrentDirectory = programFiles;
+            EngineBase.Call("PrepareContentAndConfig");
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            EngineBase.Set("selftestDir", null);
+        }
+        Assert.True(File.Exists(Path.Combine(content, "_ui", "index.html")));
+        Assert.True(File.Exists(Path.Combine(content, "_vetka27_rezerv", "_ui", "detail.html")));
+        Assert.Contains("NetFix", S("forkNote"));
+        EngineBase.Set("forkNote", null);
+    }
+
+    [Fact]
     public void TileMetricFromWallpaperPageIsSaved()
     {
         Directory.CreateDirectory(S("BASE"));

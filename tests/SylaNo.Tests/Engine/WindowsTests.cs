@@ -23,7 +23,11 @@ public sealed class WindowsTests
 
     static JsonObject Cfg() => (JsonObject)EngineBase.Call("ReadConfig")!;
 
-    static void SetCfg(Action<JsonObject> m) { var c = Cfg(); m(c); EngineBase.Call("WriteConfig", c); }
+    static void SetCfg(Action<JsonObject> m)
+    {
+        Directory.CreateDirectory((string)EngineBase.Get("BASE")!);
+        var c = Cfg(); m(c); EngineBase.Call("WriteConfig", c);
+    }
 
     static IEnumerable<T> All<T>(Control root) where T : Control
     {
@@ -128,12 +132,23 @@ public sealed class WindowsTests
         try
         {
             All<TextBox>(form).Single().Text = "Мой синий";
+            // Стиль здесь не ставится (нет user32): окно сообщает «Ошибка» — закрываем сообщение.
+            string? shown = null;
+            using var dismiss = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            dismiss.Tick += (_, _) =>
+            {
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(x => x != form && x.Modal).ToList()) { shown = box.Text; box.Close(); }
+            };
             Click(All<Button>(form).Single(b => b.Text == "Сохранить как…"));
+            Assert.Equal("Оформление панели", shown);
 
             var cfg = Cfg();
             Assert.Equal("Мой синий", (string?)cfg["taskbarPresetName"]);
             Assert.Equal("Мой синий", (string?)((JsonArray)cfg["taskbarCustomPresets"]!).Single()!["name"]);
 
+            form.Close();                                            // заново: пресет в списке и выбран
+            EngineBase.Call("ShowTaskbarSettings");
+            form = (Form)EngineBase.Get("taskbarForm")!;
             var del = All<Button>(form).Single(b => b.Text == "Удалить выбранный пресет");
             Assert.True(del.Visible);
             Click(del);
@@ -143,6 +158,25 @@ public sealed class WindowsTests
             Assert.Equal("Выключено", (string?)cfg["taskbarPresetName"]);
         }
         finally { form.Close(); Program.TaskbarStyle.Stop(); }
+    }
+
+    [Fact]
+    public void TaskbarPresetThatFailsAtStartIsSwitchedOff()
+    {
+        // Сборка Windows из (файлового) реестра Mono — стиль «поддерживается», а user32 здесь нет.
+        const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        var build = Microsoft.Win32.Registry.GetValue(Key, "CurrentBuildNumber", null);
+        Microsoft.Win32.Registry.SetValue(Key, "CurrentBuildNumber", "19045");
+        SetCfg(c => c["taskbarPresetName"] = "Тёмная");
+        try { EngineBase.Call("InitTaskbarFromConfig"); }
+        finally
+        {
+            if (build != null) Microsoft.Win32.Registry.SetValue(Key, "CurrentBuildNumber", build);
+            else using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", true))
+                k!.DeleteValue("CurrentBuildNumber");
+            Program.TaskbarStyle.Stop();
+        }
+        Assert.Equal("Выключено", (string?)Cfg()["taskbarPresetName"]);
     }
 
     [Fact]
