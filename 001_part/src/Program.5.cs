@@ -284,7 +284,7 @@ internal sealed partial class Program
         new16Btn.Click += ui.SwitchToNewUi;
         s6.Controls.Add(new16Btn);
         AddPanelHeight(s6, Math.Max(y, 36) + 20);
-        y = ui.AddTextRow(s6, "Магазин BRITEREX", "+7 (900) 000-00-00 · г. Примерный, ул. Образцовая, 1 · ежедн. 11:00–20:00", 200);
+        y = ui.AddTextRow(s6, "Магазин BRITEREX", SHOP_PHONE + " · " + SHOP_ADDR, 200);
         var aboutBtn = StyledButton("О программе");
         aboutBtn.SetBounds(s6.Width - 28 - 200 - 18, GetPanelHeight(s6) - 2, 200, 36);
         aboutBtn.Click += (_, _) => ShowAbout();
