@@ -37,17 +37,17 @@ internal static class GpuMonitor
                 // Instance name pointers point inside buf, so names must be copied before the
                 // buffer is freed in finally.
                 if (PdhGetFormattedCounterArrayW(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, ref size, out count, buf) != 0) return list;
-                // PDH_FMT_COUNTERVALUE_ITEM_W: указатель на имя экземпляра (+ выравнивание), DWORD статус, [выравнивание], DOUBLE значение
-                int item = IntPtr.Size == 8 ? 24 : 16;  // sizeof(PDH_FMT_COUNTERVALUE_ITEM_W) с выравниванием
+                // PDH_FMT_COUNTERVALUE_ITEM_W: указатель на имя экземпляра (+ выравнивание до 8 и в 32 битах), DWORD статус, [выравнивание], DOUBLE значение
+                int item = 24;  // sizeof(PDH_FMT_COUNTERVALUE_ITEM_W) с выравниванием, в 32 и 64 битах
                 for (long i = 0; i < count; i++)
                 {
                     IntPtr p = buf + (int)(i * item);
                     string name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p));
-                    uint status = (uint)Marshal.ReadInt32(p, IntPtr.Size);
+                    uint status = (uint)Marshal.ReadInt32(p, 8);
                     if (status != 0 && status != 1) continue;   // годны только «данные верны» (0) и «новые данные» (1)
-                    // The double sits after the pointer and the padded DWORD: offset 16 on 64-bit,
-                    // 12 on 32-bit.
-                    double val = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(p, IntPtr.Size + 8));
+                    // The double sits after the status DWORD and its padding: offset 16 on both
+                    // 64-bit and 32-bit.
+                    double val = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(p, 16));
                     if (name != null) list.Add(new KeyValuePair<string, double>(name, val));
                 }
             }

@@ -245,19 +245,29 @@ internal sealed partial class Program
     }
 
     // config I/O
+    // Пустые объекты, выданные вместо существующего, но не прочитанного config.json: WriteConfig их не пишет.
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<JsonObject, object> unreadConfigs = new();
     static JsonObject ReadConfig()
     {
         try
         {
-            // A missing, unreadable or non-object config yields an empty object, so callers that
-            // write it back can lose keys after a parse failure.
+            // A missing, unreadable or non-object config yields an empty object; for a file that
+            // exists but was not read (locked, malformed) it is marked, so writing it back cannot
+            // wipe the keys on disk.
             var j = JsonNode.Parse(StripComments(File.ReadAllText(ConfigPath))) as JsonObject;
-            return j ?? new JsonObject();
+            return j ?? UnreadConfig();
         }
-        catch { return new JsonObject(); }
+        catch { return UnreadConfig(); }
+    }
+    static JsonObject UnreadConfig()
+    {
+        var c = new JsonObject();
+        if (File.Exists(ConfigPath)) unreadConfigs.Add(c, null);
+        return c;
     }
     static void WriteConfig(JsonObject c)
     {
+        if (unreadConfigs.TryGetValue(c, out _)) { Log("WriteConfig: config.json не прочитан — не перезаписываю"); return; }
         // WriteConfig writes plain indented JSON, so the comments from the template are gone after
         // the first rewrite.
         try { File.WriteAllText(ConfigPath, c.ToJsonString(new JsonSerializerOptions { WriteIndented = true })); }

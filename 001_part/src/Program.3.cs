@@ -261,9 +261,9 @@ sealed partial class Program
         var current = CurrentThemeId();
         var themes = ThemeCatalog.Sort(LoadThemes(), seen);
         var tarr = new JsonArray();
-        // Per-screen values need the monitor list, so it is filled when empty; with no monitors
-        // one slot, index 0, is still written.
-        if (monitors.Count == 0) RefreshMonitors();
+        // Per-screen values need the monitor list, so it is refreshed before them (the screen map
+        // below uses the same list); with no monitors one slot, index 0, is still written.
+        RefreshMonitors();
         foreach (var t in themes)
         {
             var settings = new JsonArray();
@@ -335,7 +335,6 @@ sealed partial class Program
         // installed.
         ThemeInfo prevTheme = string.IsNullOrEmpty(prev) || prev == current
             ? null : themes.FirstOrDefault(t => t.Id == prev);
-        RefreshMonitors();
         var mons = new JsonArray();
         for (var i = 0; i < monitors.Count; i++)
             mons.Add(new JsonObject { ["i"] = i, ["x"] = monitors[i].X, ["y"] = monitors[i].Y,

@@ -414,8 +414,9 @@ sealed partial class Program
         public Func<ThemeInfo, bool> ThemeSecondaryFilter;
 
         /// <summary>
-        /// Opened through a stream that is disposed right away; each loaded image is added to
-        /// images so it can be disposed later. Missing files or a null path give null, and read
+        /// Read into a memory stream that lives as long as the image (GDI+ reads from it while
+        /// painting), so the file is not kept open; each loaded image is added to images so it
+        /// can be disposed later. Missing files or a null path give null, and read
         /// errors are logged and also give null.
         /// </summary>
         internal Image LoadPreview(string path)
@@ -424,8 +425,7 @@ sealed partial class Program
             {
                 if (path != null && File.Exists(path))
                 {
-                    using var fs = File.OpenRead(path);
-                    var img = Image.FromStream(fs);
+                    var img = Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
                     images.Add(img);
                     return img;
                 }
@@ -440,7 +440,7 @@ sealed partial class Program
             // Layout is suspended while cards are replaced so the grid does not reflow once per
             // card.
             grid.SuspendLayout();
-            foreach (var card in cards)
+            foreach (var card in grid.Controls.Cast<Control>().ToList())   // карточки и подсказка «не найдены»
             {
                 grid.Controls.Remove(card);
                 // Old cards are disposed as well as removed, since removing a control does not

@@ -440,8 +440,7 @@ internal sealed partial class Program
                             : Path.Combine(CONTENT, ctx.ThemeId, preset.Preview);
                         if (path != null && File.Exists(path))
                         {
-                            using FileStream stream = File.OpenRead(path);
-                            Image preview = Image.FromStream(stream);
+                            Image preview = Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
                             tile.Preview = preview;
                             images.Add(preview);
                         }

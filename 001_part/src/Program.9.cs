@@ -136,10 +136,9 @@ internal sealed partial class Program
                 string? preview = th == null ? null : Path.Combine(CONTENT, th.Id, th.Preview);
                 if (preview != null && File.Exists(preview))
                 {
-                    // The stream is closed right after loading, so the preview file is not kept
-                    // locked while it is shown.
-                    using (var fs = File.OpenRead(preview))
-                        curImg = Image.FromStream(fs);
+                    // The image keeps its own memory stream (GDI+ reads from it while painting), so
+                    // the preview file is not kept locked while it is shown.
+                    curImg = Image.FromStream(new MemoryStream(File.ReadAllBytes(preview)));
                 }
                 curPic.Image = curImg;
                 old?.Dispose();
@@ -349,7 +348,9 @@ internal sealed partial class Program
                         if (!UpdateIntegrity.IsSafeZipEntry(ent.FullName))
                         {
                             // One bad entry rejects the whole archive; nothing has been extracted
-                            // yet, so content is left untouched.
+                            // yet, so content is left untouched. The archive is closed first, or
+                            // the zip could not be deleted.
+                            za.Dispose();
                             File.Delete(zip);
                             Log("обновление контента ОТКЛОНЕНО: опасный путь в архиве " + ent.FullName);
                             RecordUpdateAttempt(latestStr, "failed", "опасный путь в архиве");

@@ -26,8 +26,8 @@ partial class Program
         };
         if (logoImg != null) logo.Image = logoImg;
         else if (appIcon != null) logo.Image = appIcon.ToBitmap();
-        // Only the loaded logo is disposed here. The bitmap made from appIcon is left alone.
-        w.FormClosed += (_, _) => { try { logoImg?.Dispose(); } catch { } };
+        // The shown image is disposed on close: the loaded logo or the bitmap made from appIcon.
+        w.FormClosed += (_, _) => { try { logo.Image?.Dispose(); } catch { } };
         w.Controls.Add(logo);
         const int tx = 128;
         w.Controls.Add(new Label { Text = SHOP_NAME, Left = tx, Top = 28, Width = 306, Height = 30, Font = new Font("Segoe UI", 16, FontStyle.Bold), ForeColor = Color.White });
@@ -305,7 +305,8 @@ partial class Program
         // update.bat tries the move up to 12 times. Each try first waits about 2 s with "ping -n
         // 3", so the exiting process has time to release its exe; that gives roughly 24 s in
         // total. The script writes OK or FAIL to the result marker. It then restarts the program
-        // through the scheduled task, or launches the exe directly if schtasks fails.
+        // through the scheduled task, or launches the exe directly if schtasks fails. cmd reads the
+        // file in the OEM code page, so it is written in that code page (paths with Cyrillic).
         File.WriteAllText(updBat,
             "@echo off\r\n" +
             "setlocal enabledelayedexpansion\r\n" +
@@ -323,7 +324,8 @@ partial class Program
             ")\r\n" +
             ":done\r\n" +
             "if \"%OK%\"==\"1\" ( echo OK> \"%RES%\" & echo [%date% %time%] move OK >> \"%LOG%\" ) else ( echo FAIL move> \"%RES%\" & echo [%date% %time%] move FAILED after retries >> \"%LOG%\" )\r\n" +
-            "schtasks /run /tn \"BRITEREX Wallpaper\" >nul 2>&1 || start \"\" \"%CUR%\"\r\n");
+            "schtasks /run /tn \"BRITEREX Wallpaper\" >nul 2>&1 || start \"\" \"%CUR%\"\r\n",
+            System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
         if (interactive) Info("Обновление загружено. Программа перезапустится.");
         Process.Start(new ProcessStartInfo(updBat) { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden });

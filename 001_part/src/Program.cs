@@ -154,6 +154,19 @@ internal sealed partial class Program
             Directory.CreateDirectory(rtDir);
             if (Run("tar", "-xzf", tgzPath, "-C", rtDir) != 0) throw new IOException("tar не распаковал " + tgzPath);
             File.Delete(tgzPath);
+            // Распакованное будет запущено и получит правила брандмауэра — каждый exe/dll должен
+            // быть с действительной подписью Microsoft, иначе рантайм удаляется целиком.
+            try
+            {
+                foreach (var f in Directory.GetFiles(rtDir, "*", SearchOption.AllDirectories))
+                {
+                    if (!f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) continue;
+                    using var signer = Authenticode.SignerCert(f);
+                    if (Authenticode.Verify(f) != 0 || signer == null || !signer.Subject.Contains("O=Microsoft Corporation"))
+                        throw new IOException("нет действительной подписи Microsoft: " + f);
+                }
+            }
+            catch { try { Directory.Delete(rtDir, true); } catch { } throw; }
             Log("runtime extracted to " + rtDir);
         }
         catch (System.Exception e) { Log("EnsureRuntime: " + e.Message); }
@@ -271,7 +284,7 @@ internal sealed partial class Program
                 Log("InitWeb: пробую восстановить компонент WebView2 (однократно)");
                 try
                 {
-                    EnsureRuntime();
+                    await Task.Run(EnsureRuntime);   // загрузка до 15 минут — не на потоке окна
                     if (RuntimeDir() != null)
                     { Log("InitWeb: рантайм WebView2 доставлен — повторная инициализация"); RecreateWebViewDelayed(); return; }
                     Log("InitWeb: рантайм WebView2 доставить не удалось");

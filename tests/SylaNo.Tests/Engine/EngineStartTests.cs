@@ -81,6 +81,12 @@ public sealed class EngineStartTests
         Send("{\"k\":\"tileMetric\",\"id\":\"ram\",\"v\":1}");      // неизвестная плитка
         Assert.Equal(2, (int)Cfg()["tileMetricGpu"]!);
         Assert.Null(Cfg()["tileMetricRam"]);
+
+        // Не прочитанный (здесь — испорченный) config.json не перезаписывается пустым объектом.
+        string path = S("ConfigPath"), broken = "{ \"showTemp\": false, \"taskbarCustomPresets\": [";
+        File.WriteAllText(path, broken);
+        try { Send("{\"k\":\"tileMetric\",\"id\":\"cpu\",\"v\":1}"); Assert.Equal(broken, File.ReadAllText(path)); }
+        finally { File.Delete(path); EngineBase.Call("EnsureConfig"); }
     }
 
     [Fact]
