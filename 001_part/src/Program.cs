@@ -152,12 +152,12 @@ internal sealed partial class Program
             File.WriteAllBytes(tgzPath, http.GetByteArrayAsync(RUNTIME_URL).GetAwaiter().GetResult());
             var rtDir = System.IO.Path.Combine(BASE, "runtime");
             Directory.CreateDirectory(rtDir);
-            if (Run("tar", "-xzf", tgzPath, "-C", rtDir) != 0) throw new IOException("tar не распаковал " + tgzPath);
-            File.Delete(tgzPath);
             // Распакованное будет запущено и получит правила брандмауэра — каждый exe/dll должен
             // быть с действительной подписью Microsoft, иначе рантайм удаляется целиком.
             try
             {
+                if (Run("tar", "-xzf", tgzPath, "-C", rtDir) != 0) throw new IOException("tar не распаковал " + tgzPath);
+                File.Delete(tgzPath);
                 foreach (var f in Directory.GetFiles(rtDir, "*", SearchOption.AllDirectories))
                 {
                     if (!f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) continue;
