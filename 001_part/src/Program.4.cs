@@ -158,7 +158,7 @@ sealed partial class Program
         if (moved) PushScreens();
         // The power source is checked right away after a battery setting changes, instead of
         // waiting for the timer.
-        if (battery) ProveritPitanie();            // сразу, не ждать таймера
+        if (battery) CheckPowerSource();            // сразу, не ждать таймера
         if (quality || battery)
         {
             // The quality governor is reset before recomputing, so the new choice starts from a
@@ -359,7 +359,7 @@ sealed partial class Program
         St("видеокарты: " + (GpuMonitor.Adapters.Count == 0 ? "нет данных" : string.Join(" | ", GpuMonitor.Adapters.Select((a, k) =>
             $"{a.Name} [{a.Luid}] {(a.Discrete ? "дискр." : "встр.")} {a.Load:0}% vram={(a.VramUsedGB.HasValue ? a.VramUsedGB.Value.ToString("0.0") + "/" + a.VramTotalGB.Value.ToString("0.0") : "—")} t={(a.Temp.HasValue ? a.Temp.Value.ToString("0") : "—")}{(k == GpuMonitor.Active ? " АКТИВНАЯ" : "")}"))));
         var watch = Stopwatch.StartNew();
-        SobratDannye(true);
+        CollectData(true);
         St("сбор данных с видеокартой: " + watch.ElapsedMilliseconds + " мс");
         if (!File.Exists(Path.Combine(CONTENT, "_ui", "index.html")))
         { St("окно HTML: нет content\\_ui — FAIL"); return; }

@@ -20,14 +20,14 @@ internal sealed partial class Program
     static nint renderHwnd = IntPtr.Zero;
     static nint hookId = IntPtr.Zero;
     static bool wallpaperHidden = false;
-    static bool pokrytieZakryto = false;
-    static bool sessiaZablokirovana = false;
+    static bool allMonitorsCovered = false;
+    static bool sessionLocked = false;
     static List<MonitorRect> monitors = new List<MonitorRect>();
     static List<int> pausedMonitors = new List<int>();
     static bool onBattery = false;
     static bool ecoMode = false;
     static bool batteryPauseAll = false;
-    static volatile bool sborIdet = false;
+    static volatile bool collecting = false;
     static DateTime lastSlowCollectLog = DateTime.MinValue;
     static volatile bool stallWatchStop = false;
     static DateTime lastStallLog = DateTime.MinValue;
@@ -50,7 +50,7 @@ internal sealed partial class Program
     static bool startupChecked = false;
     static readonly TimeSpan UPDATE_BACKOFF = TimeSpan.FromHours(24);
     static bool gpuErrLogged = false;
-    static int tikCounter = 0;
+    static int dataTickCounter = 0;
     static double lastGpu = 0d;
     static List<object> lastDrives = new List<object>();
     static bool timers = false;

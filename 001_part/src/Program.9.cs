@@ -202,7 +202,7 @@ internal sealed partial class Program
         internal void SetBatteryMode(int v)
         {
             UpdateConfig(x => x["batteryMode"] = v, false);
-            ProveritPitanie();
+            CheckPowerSource();
         }
 
         /// <summary>

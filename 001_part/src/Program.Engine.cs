@@ -65,7 +65,7 @@ internal sealed partial class Program
 
     static Mutex instanceMutex;
     const int HOTKEY_QUIT = 1;
-    static System.Windows.Forms.Timer watchdogTimer, pokrytieTimer;
+    static System.Windows.Forms.Timer watchdogTimer, coverageTimer;
     static readonly object logLock = new object();
 
     // ---- журнал ----------------------------------------------------------------
@@ -142,7 +142,7 @@ internal sealed partial class Program
         try
         {
             watchdogTimer?.Stop();
-            pokrytieTimer?.Stop();
+            coverageTimer?.Stop();
             dataTimer?.Stop();
             serviceTimer?.Stop();
         }
@@ -316,9 +316,9 @@ internal sealed partial class Program
         watchdogTimer = new System.Windows.Forms.Timer { Interval = 5000 };
         watchdogTimer.Tick += (_, _) => WatchdogTick();
         watchdogTimer.Start();
-        pokrytieTimer = new System.Windows.Forms.Timer { Interval = 2000 };
-        pokrytieTimer.Tick += (_, _) => ProveritPokrytie();
-        pokrytieTimer.Start();
+        coverageTimer = new System.Windows.Forms.Timer { Interval = 2000 };
+        coverageTimer.Tick += (_, _) => CheckFullscreenCoverage();
+        coverageTimer.Start();
         StartStallWatch();
     }
 
@@ -339,7 +339,7 @@ internal sealed partial class Program
     // Сменились мониторы: окно снова во весь виртуальный экран, странице — новая раскладка.
     static void OnDisplaySettingsChanged(object sender, EventArgs e)
     {
-        if (NaUiPotok(() => OnDisplaySettingsChanged(sender, e))) return;
+        if (DeferToUiThread(() => OnDisplaySettingsChanged(sender, e))) return;
         RefreshMonitors();
         Log("мониторы изменились: " + monitors.Count);
         try
@@ -351,16 +351,16 @@ internal sealed partial class Program
         PushScreens();
     }
 
-    static void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e) => ProveritPitanie();
+    static void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e) => CheckPowerSource();
 
     // Экран заблокирован — обои не рисуются совсем.
     static void OnSessionSwitch(object sender, SessionSwitchEventArgs e)
     {
-        if (NaUiPotok(() => OnSessionSwitch(sender, e))) return;
+        if (DeferToUiThread(() => OnSessionSwitch(sender, e))) return;
         if (e.Reason != SessionSwitchReason.SessionLock && e.Reason != SessionSwitchReason.SessionUnlock) return;
-        sessiaZablokirovana = e.Reason == SessionSwitchReason.SessionLock;
-        wallpaperHidden = pokrytieZakryto || sessiaZablokirovana;
-        Log(sessiaZablokirovana ? "сеанс заблокирован — обои на паузе" : "сеанс разблокирован");
+        sessionLocked = e.Reason == SessionSwitchReason.SessionLock;
+        wallpaperHidden = allMonitorsCovered || sessionLocked;
+        Log(sessionLocked ? "сеанс заблокирован — обои на паузе" : "сеанс разблокирован");
         PushState();
     }
 
@@ -395,7 +395,7 @@ internal sealed partial class Program
     }
 
     // ---- полноэкранные окна: пауза накрытых мониторов --------------------------------
-    static void ProveritPokrytie()
+    static void CheckFullscreenCoverage()
     {
         try
         {
@@ -411,17 +411,17 @@ internal sealed partial class Program
                 }
             }
             bool all = monitors.Count > 0 && paused.Count == monitors.Count;
-            if (all == pokrytieZakryto && paused.SequenceEqual(pausedMonitors)) return;
+            if (all == allMonitorsCovered && paused.SequenceEqual(pausedMonitors)) return;
             pausedMonitors = paused;
-            pokrytieZakryto = all;
-            wallpaperHidden = pokrytieZakryto || sessiaZablokirovana;
+            allMonitorsCovered = all;
+            wallpaperHidden = allMonitorsCovered || sessionLocked;
             Log(paused.Count == 0 ? "полноэкранных окон нет — анимация идёт"
                 : "во весь экран: " + ClassNameOf(fg) + " — пауза мониторов " + string.Join(",", paused.Select(i => i + 1)) + (all ? " (закрыты все)" : ""));
             PushState();
         }
         catch (Exception ex)
         {
-            pokrytieTimer.Stop();
+            coverageTimer.Stop();
             Log("слежение за полноэкранными окнами выключено: " + ex.Message);
         }
     }

@@ -26,11 +26,11 @@ internal sealed partial class Program
     static System.Windows.Forms.Timer dataTimer = null;
     // Уровень до ограничения governor'ом (режим + железо + питание); считается в QualityRecompute.
     static QualityLevel qualityBase = QualityLevel.Light;
-    static bool sborErrLogged = false;
-    static bool pitanieErrLogged = false;
+    static bool collectErrLogged = false;
+    static bool powerErrLogged = false;
 
     // Вызов не из UI-потока переносится в него; true — перенесён, вызывающему делать нечего.
-    static bool NaUiPotok(Action a)
+    static bool DeferToUiThread(Action a)
     {
         var f = form;
         if (f == null || f.IsDisposed || !f.IsHandleCreated || !f.InvokeRequired) return false;
@@ -61,7 +61,7 @@ internal sealed partial class Program
     static void PushScreens()
     {
         if (web == null || web.CoreWebView2 == null) return;
-        if (NaUiPotok(PushScreens)) return;
+        if (DeferToUiThread(PushScreens)) return;
         try
         {
             var vs = SystemInformation.VirtualScreen;
@@ -81,7 +81,7 @@ internal sealed partial class Program
     static void PushState()
     {
         if (web == null || web.CoreWebView2 == null) return;
-        if (NaUiPotok(PushState)) return;
+        if (DeferToUiThread(PushState)) return;
         try
         {
             var o = new JsonObject
@@ -91,7 +91,7 @@ internal sealed partial class Program
                 ["eco"] = ecoMode,
                 ["battery"] = onBattery,
                 ["pauseAll"] = batteryPauseAll,
-                ["locked"] = sessiaZablokirovana,
+                ["locked"] = sessionLocked,
             };
             web.CoreWebView2.ExecuteScriptAsync("window.velveroState && velveroState(" + o.ToJsonString() + ")");
         }
@@ -104,14 +104,14 @@ internal sealed partial class Program
     // ---- питание -----------------------------------------------------------
 
     // Источник питания и настройка «На батарее»: экономно (без анимации, данные реже) / пауза / как от сети.
-    static void ProveritPitanie()
+    static void CheckPowerSource()
     {
-        if (NaUiPotok(ProveritPitanie)) return;
+        if (DeferToUiThread(CheckPowerSource)) return;
         bool bat = false;
         try { bat = SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; }
         catch (Exception ex)
         {
-            if (!pitanieErrLogged) { pitanieErrLogged = true; Log("питание: источник не определён — " + ex.Message); }
+            if (!powerErrLogged) { powerErrLogged = true; Log("питание: источник не определён — " + ex.Message); }
         }
         int mode = PowerPolicy.Mode(ReadConfig());
         bool eco = bat && mode == PowerPolicy.Eco;
@@ -199,7 +199,7 @@ internal sealed partial class Program
         }
         catch (Exception ex)
         {
-            if (!sborErrLogged) { sborErrLogged = true; Log("диски: " + ex.Message); }
+            if (!collectErrLogged) { collectErrLogged = true; Log("диски: " + ex.Message); }
         }
         return list;
     }
@@ -225,7 +225,7 @@ internal sealed partial class Program
         }
         catch (Exception ex)
         {
-            if (!sborErrLogged) { sborErrLogged = true; Log("сеть: " + ex.Message); }
+            if (!collectErrLogged) { collectErrLogged = true; Log("сеть: " + ex.Message); }
         }
     }
 
@@ -372,7 +372,7 @@ internal sealed partial class Program
     // Пересчёт уровня; странице — только если итог изменился.
     static void QualityRecompute(string why)
     {
-        if (NaUiPotok(() => QualityRecompute(why))) return;
+        if (DeferToUiThread(() => QualityRecompute(why))) return;
         try
         {
             var cfg = ReadConfig();
@@ -393,7 +393,7 @@ internal sealed partial class Program
     // Выборка нагрузки для governor'а (тяжёлый тик сбора данных, фоновый поток).
     static void QualityTick(double cpu)
     {
-        bool animating = ready && !wallpaperHidden && !sessiaZablokirovana && !batteryPauseAll
+        bool animating = ready && !wallpaperHidden && !sessionLocked && !batteryPauseAll
             && qualityBase != QualityLevel.Off && pausedMonitors.Count < Math.Max(1, monitors.Count);
         bool changed;
         lock (qualityGovernor) changed = qualityGovernor.Sample(DateTime.Now, qualityBase, lastGpu, cpu, animating);

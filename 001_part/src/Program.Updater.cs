@@ -439,17 +439,17 @@ partial class Program
     {
         if (!ready || web == null || web.CoreWebView2 == null) return;
         if (wallpaperHidden) return;
-        // sborIdet lets only one collection run at a time. A tick that arrives while a collection
+        // collecting lets only one collection run at a time. A tick that arrives while a collection
         // is still running is dropped, not queued.
-        if (sborIdet) return;
+        if (collecting) return;
         try
         {
             if (renderHwnd == IntPtr.Zero) FindRenderHwnd();
-            sborIdet = true;
+            collecting = true;
             // The counter starts at 0 and the tick is heavy when the result is odd. So the first
             // tick, the third tick and so on read GPU, disks and network, and the ones in between
             // read only CPU, memory and sensors.
-            bool tyazhelyiTik = ++tikCounter % 2 == 1;
+            bool heavyTick = ++dataTickCounter % 2 == 1;
             Task.Run(() =>
             {
                 string json = null;
@@ -457,7 +457,7 @@ partial class Program
                 try
                 {
                     var sw = Stopwatch.StartNew();
-                    json = SobratDannye(tyazhelyiTik);
+                    json = CollectData(heavyTick);
                     elapsedMs = sw.Elapsed.TotalMilliseconds;
                 }
                 catch (Exception ex)
@@ -466,13 +466,13 @@ partial class Program
                     // kind is logged per run.
                     if (!pushErrLogged) { pushErrLogged = true; Log("сбор данных EX: " + ex); }
                 }
-                finally { sborIdet = false; }
+                finally { collecting = false; }
 
                 // A slow collection is logged at most once every 30 s and only above 200 ms.
                 if (elapsedMs > 200 && DateTime.Now - lastSlowCollectLog >= TimeSpan.FromSeconds(30))
                 {
                     lastSlowCollectLog = DateTime.Now;
-                    Log("сбор данных занял " + elapsedMs.ToString("0") + " мс (GPU/диски в этом тике: " + (tyazhelyiTik ? "да" : "нет") + "; " + lastCollectParts + ")");
+                    Log("сбор данных занял " + elapsedMs.ToString("0") + " мс (GPU/диски в этом тике: " + (heavyTick ? "да" : "нет") + "; " + lastCollectParts + ")");
                 }
                 if (json == null) return;
 
@@ -501,12 +501,12 @@ partial class Program
         }
         catch (Exception ex)
         {
-            sborIdet = false;
+            collecting = false;
             if (!pushErrLogged) { pushErrLogged = true; Log("PushData EX: " + ex); }
         }
     }
 
-    static string SobratDannye(bool tyazhelyiTik)
+    static string CollectData(bool heavyTick)
     {
         double cpu = 0;
         try { cpu = cpuPc?.NextValue() ?? 0f; } catch { }
@@ -519,7 +519,7 @@ partial class Program
         long sensorsMs = sw.ElapsedMilliseconds;
         long gpuMs = 0, drivesMs = 0, netMs = 0;
 
-        if (tyazhelyiTik)
+        if (heavyTick)
         {
             sw.Restart();
             try

@@ -262,7 +262,7 @@ internal sealed partial class Program
                 try { if (File.Exists(CRASHFLAG)) File.Delete(CRASHFLAG); } catch { }
                 PushConfig();
                 RefreshMonitors();
-                ProveritPitanie();
+                CheckPowerSource();
                 PushScreens();
                 PushState();
                 StartTimers();

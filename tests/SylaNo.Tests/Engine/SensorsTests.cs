@@ -72,7 +72,7 @@ public sealed class SensorsTests
             EngineBase.Set("web", web);
             EngineBase.Set("monitors", new List<MonitorRect> { new(1920, 0, 1280, 1024, false), new(0, 0, 1920, 1080, true) });
             EngineBase.Set("pausedMonitors", new List<int> { 1 });
-            EngineBase.Set("sessiaZablokirovana", true);
+            EngineBase.Set("sessionLocked", true);
             Console.SetError(sw);
             EngineBase.Call("PushScreens");
             EngineBase.Call("PushState");
@@ -84,7 +84,7 @@ public sealed class SensorsTests
             EngineBase.Set("form", oldForm);
             EngineBase.Set("monitors", oldMonitors);
             EngineBase.Set("pausedMonitors", new List<int>());
-            EngineBase.Set("sessiaZablokirovana", false);
+            EngineBase.Set("sessionLocked", false);
             web.Dispose();
         }
         var lines = sw.ToString().Split('\n');
