@@ -38,10 +38,10 @@ internal static class GpuMonitor
                 // buffer is freed in finally.
                 if (PdhGetFormattedCounterArrayW(counter, PDH_FMT_DOUBLE | PDH_FMT_NOCAP100, ref size, out count, buf) != 0) return list;
                 // PDH_FMT_COUNTERVALUE_ITEM_W: указатель на имя экземпляра (+ выравнивание до 8 и в 32 битах), DWORD статус, [выравнивание], DOUBLE значение
-                int item = 24;  // sizeof(PDH_FMT_COUNTERVALUE_ITEM_W) с выравниванием, в 32 и 64 битах
+                int itemSize = 24;  // sizeof(PDH_FMT_COUNTERVALUE_ITEM_W) с выравниванием, в 32 и 64 битах
                 for (long i = 0; i < count; i++)
                 {
-                    IntPtr p = buf + (int)(i * item);
+                    IntPtr p = buf + (int)(i * itemSize);
                     string name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p));
                     uint status = (uint)Marshal.ReadInt32(p, 8);
                     if (status != 0 && status != 1) continue;   // годны только «данные верны» (0) и «новые данные» (1)

@@ -356,13 +356,13 @@ sealed partial class Program
     {
         // One summary line per GPU adapter; missing VRAM or temperature is shown as a dash, and
         // the active adapter is marked.
-        St("видеокарты: " + (GpuMonitor.Adapters.Count == 0 ? "нет данных" : string.Join(" | ", GpuMonitor.Adapters.Select((a, k) =>
+        SelftestLog("видеокарты: " + (GpuMonitor.Adapters.Count == 0 ? "нет данных" : string.Join(" | ", GpuMonitor.Adapters.Select((a, k) =>
             $"{a.Name} [{a.Luid}] {(a.Discrete ? "дискр." : "встр.")} {a.Load:0}% vram={(a.VramUsedGB.HasValue ? a.VramUsedGB.Value.ToString("0.0") + "/" + a.VramTotalGB.Value.ToString("0.0") : "—")} t={(a.Temp.HasValue ? a.Temp.Value.ToString("0") : "—")}{(k == GpuMonitor.Active ? " АКТИВНАЯ" : "")}"))));
         var watch = Stopwatch.StartNew();
         CollectData(true);
-        St("сбор данных с видеокартой: " + watch.ElapsedMilliseconds + " мс");
+        SelftestLog("сбор данных с видеокартой: " + watch.ElapsedMilliseconds + " мс");
         if (!File.Exists(Path.Combine(CONTENT, "_ui", "index.html")))
-        { St("окно HTML: нет content\\_ui — FAIL"); return; }
+        { SelftestLog("окно HTML: нет content\\_ui — FAIL"); return; }
         await RefreshNews();
         var cfg = ReadConfig();
         // The HTML window is forced on for the test, and this setting stays written to the config
@@ -372,7 +372,7 @@ sealed partial class Program
         OpenHtmlUi("wall");
         // Waits up to 40 × 250 ms = 10 s for the page to send "ready".
         for (int i = 0; i < 40 && !uiReady; i++) await Task.Delay(250);
-        St("окно HTML: " + (uiReady ? "готово" : "НЕ поднялось"));
+        SelftestLog("окно HTML: " + (uiReady ? "готово" : "НЕ поднялось"));
         if (!uiReady) return;
         await Task.Delay(1500);
         foreach (var sec in new[] { "wall", "look", "quality", "sensors", "monitors", "health", "news", "system" })
@@ -386,9 +386,9 @@ sealed partial class Program
                 using (var fs = File.Create(Path.Combine(selftestDir, "ui_" + sec + ".png")))
                     await uiWeb.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
             }
-            catch (Exception ex) { St("ui_" + sec + ".png FAIL: " + ex.Message); }
+            catch (Exception ex) { SelftestLog("ui_" + sec + ".png FAIL: " + ex.Message); }
         }
-        St("качество: " + QualityInfo(null).ToJsonString());
+        SelftestLog("качество: " + QualityInfo(null).ToJsonString());
         foreach (var q in new[] { "max", "light", "off", "auto" })
         {
             // Each quality level goes through UiSet just as a user choice would, and the test ends
@@ -396,7 +396,7 @@ sealed partial class Program
             UiSet(new JsonObject { ["quality"] = q });
             await Task.Delay(1500);
             string page = await web.CoreWebView2.ExecuteScriptAsync("JSON.stringify({body:document.body.className,sx:window.SXA?{light:!!SXA.light,eco:!!SXA.eco,off:!!SXA.off}:null,q:(window.VELVERO&&VELVERO.config&&VELVERO.config.quality)||(window.SXA&&SXA.q)||null})");
-            St("качество " + q + " → " + QualityPolicy.Label(EffectiveQuality(null)) + ": " + page);
+            SelftestLog("качество " + q + " → " + QualityPolicy.Label(EffectiveQuality(null)) + ": " + page);
             if (q == "auto")
             {
                 PostToUi("btcui.go('quality')");
@@ -412,9 +412,9 @@ sealed partial class Program
         // "update" is expected to be rejected by UiKeys; the check below reports a failure if it
         // was stored in the config.
         UiSet(new JsonObject { ["update"] = "x", ["perfMode"] = 1 });
-        St("окно HTML: запрет чужих ключей — " + (ReadConfig()["update"] is JsonValue ? "ПЛОХО" : "ок"));
+        SelftestLog("окно HTML: запрет чужих ключей — " + (ReadConfig()["update"] is JsonValue ? "ПЛОХО" : "ок"));
         string counts = await uiWeb.CoreWebView2.ExecuteScriptAsync("JSON.stringify({cards:document.querySelectorAll('.card').length,cur:document.querySelectorAll('.card.cur').length,pills:document.querySelectorAll('.pill').length})");
-        St("окно HTML: снимки ui_*.png; " + counts);
+        SelftestLog("окно HTML: снимки ui_*.png; " + counts);
         uiForm?.Close();
         await Task.Delay(300);
     }

@@ -17,13 +17,13 @@ internal sealed partial class Program
     static async Task SelftestPalettes()
     {
         var themes = LoadThemes();
-        St($"темы с палитрами: {themes.Count(t => t.Palettes.Count > 0)} из {themes.Count} ({string.Join(", ", themes.Select(t => $"{t.Id}:{t.Palettes.Count}{(t.CustomPalette ? "+свой" : "")}"))})");
+        SelftestLog($"темы с палитрами: {themes.Count(t => t.Palettes.Count > 0)} из {themes.Count} ({string.Join(", ", themes.Select(t => $"{t.Id}:{t.Palettes.Count}{(t.CustomPalette ? "+свой" : "")}"))})");
         var targets = selftestPalThemes ?? [CurrentThemeId()];   // по умолчанию — текущая тема
         int ok = 0, bad = 0;
         foreach (var id in targets)
         {
             var t = themes.FirstOrDefault(x => x.Id == id);
-            if (t is null) { St($"палитры: темы {id} нет"); bad++; continue; }
+            if (t is null) { SelftestLog($"палитры: темы {id} нет"); bad++; continue; }
             var startCfg = ReadConfig();
             startCfg["wallpaper"] = id;
             WriteConfig(startCfg);
@@ -51,20 +51,20 @@ internal sealed partial class Program
                 if (good) ok++; else bad++;
                 try   // снимок каждой палитры
                 {
-                    using var _pal = File.Create(Path.Combine(selftestDir!, $"palette_{id}_{p.Replace("custom:#", "custom_")}.png"));
-                    await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, _pal);
+                    using var fs = File.Create(Path.Combine(selftestDir!, $"palette_{id}_{p.Replace("custom:#", "custom_")}.png"));
+                    await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
                 }
-                catch (Exception ex) { St($"снимок палитры FAIL: {ex.Message}"); }
-                St($"палитра {id}/{p}: {(good ? "ок" : "НЕ ПРИМЕНИЛАСЬ")} {jr}");
+                catch (Exception ex) { SelftestLog($"снимок палитры FAIL: {ex.Message}"); }
+                SelftestLog($"палитра {id}/{p}: {(good ? "ок" : "НЕ ПРИМЕНИЛАСЬ")} {jr}");
             }
             SavePalette(id, "", t.Palettes);   // сброс — «как задумано»
             await Task.Delay(1200);
             var back = await web.CoreWebView2.ExecuteScriptAsync("document.body.getAttribute('data-palette')");
             bool reset = back.Contains(t.Palettes.Count > 0 ? t.Palettes[0].Id : "default");
             if (reset) ok++; else bad++;
-            St($"«как задумано» {id}: {(reset ? "ок" : "НЕТ")} {back}; в config палитр {(ReadConfig()["palettes"] is null ? "нет (чисто)" : ReadConfig()["palettes"]!.ToJsonString())}");
+            SelftestLog($"«как задумано» {id}: {(reset ? "ок" : "НЕТ")} {back}; в config палитр {(ReadConfig()["palettes"] is null ? "нет (чисто)" : ReadConfig()["palettes"]!.ToJsonString())}");
         }
-        St($"палитры итог: ок {ok}, сбоев {bad}");
+        SelftestLog($"палитры итог: ок {ok}, сбоев {bad}");
     }
 
     // Возврат к прежней теме.
@@ -201,95 +201,95 @@ internal sealed partial class Program
 
         int y;
         // Оформление — сводка + переход в каталог
-        var s1 = ui.AddPage("Оформление", "Обои выбираются в каталоге, там же — их цвета и детали.");
-        ui.curPic = new PictureBox { Left = 28, Top = GetPanelHeight(s1), Width = 224, Height = 126, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
-        s1.Controls.Add(ui.curPic);
-        int metaX = 28 + 224 + 18, metaW = s1.Width - metaX - 28 - 18;
-        ui.curName = new Label { Left = metaX, Top = GetPanelHeight(s1), Width = metaW, Height = 26, ForeColor = TEXT, Font = new Font("Segoe UI Semibold", 12.5f), AutoEllipsis = true };
-        ui.curMeta = new Label { Left = metaX, Top = GetPanelHeight(s1) + 28, Width = metaW, Height = 40, ForeColor = MUTE, Font = new Font("Segoe UI", 8.5f) };
-        s1.Controls.Add(ui.curName);
-        s1.Controls.Add(ui.curMeta);
+        var lookPage = ui.AddPage("Оформление", "Обои выбираются в каталоге, там же — их цвета и детали.");
+        ui.curPic = new PictureBox { Left = 28, Top = GetPanelHeight(lookPage), Width = 224, Height = 126, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
+        lookPage.Controls.Add(ui.curPic);
+        int metaX = 28 + 224 + 18, metaW = lookPage.Width - metaX - 28 - 18;
+        ui.curName = new Label { Left = metaX, Top = GetPanelHeight(lookPage), Width = metaW, Height = 26, ForeColor = TEXT, Font = new Font("Segoe UI Semibold", 12.5f), AutoEllipsis = true };
+        ui.curMeta = new Label { Left = metaX, Top = GetPanelHeight(lookPage) + 28, Width = metaW, Height = 40, ForeColor = MUTE, Font = new Font("Segoe UI", 8.5f) };
+        lookPage.Controls.Add(ui.curName);
+        lookPage.Controls.Add(ui.curMeta);
         var openCat = StyledButton("Каталог обоев…", primary: true);
-        openCat.SetBounds(metaX, GetPanelHeight(s1) + 86, Math.Min(200, metaW), 40);
+        openCat.SetBounds(metaX, GetPanelHeight(lookPage) + 86, Math.Min(200, metaW), 40);
         openCat.Click += (_, _) => ShowCatalogClassic(null);
-        s1.Controls.Add(openCat);
+        lookPage.Controls.Add(openCat);
         ui.curImg = null;
         ui.RefreshThemeCard();
-        AddPanelHeight(s1, 148);
+        AddPanelHeight(lookPage, 148);
         // Цвета и вид
-        y = ui.AddTextRow(s1, "Цвета и вид этих обоев", "Палитра, свой цвет, шрифты и надпись — для темы, которая стоит сейчас.", 200);
+        y = ui.AddTextRow(lookPage, "Цвета и вид этих обоев", "Палитра, свой цвет, шрифты и надпись — для темы, которая стоит сейчас.", 200);
         var curSetBtn = StyledButton("Настроить…");
-        curSetBtn.SetBounds(s1.Width - 28 - 200 - 18, GetPanelHeight(s1) - 2, 200, 36);
+        curSetBtn.SetBounds(lookPage.Width - 28 - 200 - 18, GetPanelHeight(lookPage) - 2, 200, 36);
         curSetBtn.Click += (_, _) => ShowCatalogClassic(CurrentThemeId());
-        s1.Controls.Add(curSetBtn);
-        AddPanelHeight(s1, Math.Max(y, 36) + 20);
+        lookPage.Controls.Add(curSetBtn);
+        AddPanelHeight(lookPage, Math.Max(y, 36) + 20);
         // обои сменились — сводка догоняет; при закрытии окна подписка снимается
         ui.onTheme = ui.ScheduleThemeRefresh;
         ThemeChanged += ui.onTheme;
         ui.HostForm.FormClosed += ui.HandleThemeFormClosed;
         // Датчики и плитки
-        var s3 = ui.AddPage("Датчики", "Температура берётся только с настоящего датчика. Нет датчика — прочерк, без оценок.");
-        ui.AddToggle(s3, "Показывать температуру", null, CfgBool(cfg, "showTemp", true), ui.SetShowTemp);
-        ui.AddToggle(s3, "Мини-графики в плитках", null, CfgBool(cfg, "showGraphs", true), ui.SetShowGraphs);
+        var sensorsPage = ui.AddPage("Датчики", "Температура берётся только с настоящего датчика. Нет датчика — прочерк, без оценок.");
+        ui.AddToggle(sensorsPage, "Показывать температуру", null, CfgBool(cfg, "showTemp", true), ui.SetShowTemp);
+        ui.AddToggle(sensorsPage, "Мини-графики в плитках", null, CfgBool(cfg, "showGraphs", true), ui.SetShowGraphs);
         string[] metricNames = ["Авто", "Температура, °C", "Нагрузка, %"];
-        ui.AddCombo2(s3, "Плитка процессора показывает", "Авто: температура, если есть датчик.", metricNames, EngineDefaults.TileMetric(cfg, "tileMetricCpu"), ui.SetTileMetricCpu, 250);
-        ui.AddCombo2(s3, "Плитка видеокарты показывает", null, metricNames, EngineDefaults.TileMetric(cfg, "tileMetricGpu"), ui.SetTileMetricGpu, 250);
-        ui.AddToggle(s3, "Клик по обоям", "Плитки нажимаются мышью. Слегка нагружает систему.", EngineDefaults.ClickThrough(cfg), ui.SetClickThrough);
+        ui.AddComboRow(sensorsPage, "Плитка процессора показывает", "Авто: температура, если есть датчик.", metricNames, EngineDefaults.TileMetric(cfg, "tileMetricCpu"), ui.SetTileMetricCpu, 250);
+        ui.AddComboRow(sensorsPage, "Плитка видеокарты показывает", null, metricNames, EngineDefaults.TileMetric(cfg, "tileMetricGpu"), ui.SetTileMetricGpu, 250);
+        ui.AddToggle(sensorsPage, "Клик по обоям", "Плитки нажимаются мышью. Слегка нагружает систему.", EngineDefaults.ClickThrough(cfg), ui.SetClickThrough);
         // Мониторы — карта и главный блок
-        var s4 = ui.AddPage("Мониторы", "Тема рисуется на каждом мониторе отдельно. Логотип, часы и датчики — на главном, на остальных — фон и часы.");
+        var monitorsPage = ui.AddPage("Мониторы", "Тема рисуется на каждом мониторе отдельно. Логотип, часы и датчики — на главном, на остальных — фон и часы.");
         RefreshMonitors();
-        ui.map = new MonitorMap { Left = 28, Top = GetPanelHeight(s4), Width = s4.Width - 56 - 18, Height = 150, Monitors = monitors.ToList(), Main = MainMonitorIndex() };
-        s4.Controls.Add(ui.map);
-        AddPanelHeight(s4, 150 + 16);
+        ui.map = new MonitorMap { Left = 28, Top = GetPanelHeight(monitorsPage), Width = monitorsPage.Width - 56 - 18, Height = 150, Monitors = monitors.ToList(), Main = MainMonitorIndex() };
+        monitorsPage.Controls.Add(ui.map);
+        AddPanelHeight(monitorsPage, 150 + 16);
         var mainNames = new List<string> { "Авто (основной монитор Windows)" };
         for (int i = 0; i < monitors.Count; i++) mainNames.Add($"Монитор {i + 1} — {monitors[i].W}×{monitors[i].H}{(monitors[i].Primary ? " (основной)" : "")}");
         int mainIdx = int.TryParse(CfgStr(cfg, "mainScreen", "auto"), out int ms) && ms >= 0 && ms < monitors.Count ? ms + 1 : 0;
-        ui.AddCombo2(s4, "Главный блок на мониторе", null, mainNames.ToArray(), mainIdx, ui.SetMainScreen, 300);
+        ui.AddComboRow(monitorsPage, "Главный блок на мониторе", null, mainNames.ToArray(), mainIdx, ui.SetMainScreen, 300);
 
         // Экономия
-        var s5 = ui.AddPage("Экономия", "Когда игра или видео открыты на весь экран, анимация на этом мониторе встаёт на паузу. Когда закрыты все мониторы или экран заблокирован — обои не рисуются совсем.");
-        ui.AddCombo2(s5, "Анимация", "Лёгкое движение — умолчание: почти не нагружает видеокарту.",
+        var savingPage = ui.AddPage("Экономия", "Когда игра или видео открыты на весь экран, анимация на этом мониторе встаёт на паузу. Когда закрыты все мониторы или экран заблокирован — обои не рисуются совсем.");
+        ui.AddComboRow(savingPage, "Анимация", "Лёгкое движение — умолчание: почти не нагружает видеокарту.",
             ["Без анимации (экономно)", "Лёгкое движение (рекомендуется)", "Полная анимация"],
             CfgInt(cfg, "perfMode", 1), ui.SetPerfMode, 250);
-        ui.AddCombo2(s5, "На батарее", "Для ноутбуков.",
+        ui.AddComboRow(savingPage, "На батарее", "Для ноутбуков.",
             ["Экономно: без анимации", "Пауза: обои застывают", "Как от сети"],
             PowerPolicy.Mode(cfg), ui.SetBatteryMode, 250);
-        ui.AddCombo2(s5, "Видеокарта для отрисовки", "Программный режим — если обои тормозят на встроенном видео Intel.",
+        ui.AddComboRow(savingPage, "Видеокарта для отрисовки", "Программный режим — если обои тормозят на встроенном видео Intel.",
             ["Авто (рекомендуется)", "Всегда видеокарта", "Программный"],
             GpuModeIndex((string)(cfg["gpuMode"] ?? "auto")!), ui.SetGpuMode, 250);
 
         // Система
-        var s6 = ui.AddPage("Система", null);
+        var systemPage = ui.AddPage("Система", null);
         var auto = AutostartEnabled();
-        ui.AddToggle(s6, "Запускать вместе с Windows", auto is null ? "Задача автозапуска не найдена — переустановите программу." : "Обои появятся сами после входа в систему.",
+        ui.AddToggle(systemPage, "Запускать вместе с Windows", auto is null ? "Задача автозапуска не найдена — переустановите программу." : "Обои появятся сами после входа в систему.",
             auto ?? false, v =>
         {
             if (!SetAutostart(v)) Info("Не удалось изменить автозапуск. Подробности в журнале engine.log.");
         }).Enabled = auto.HasValue;
-        y = ui.AddTextRow(s6, $"Версия {AppVersion}", "Обновления проверяются автоматически при запуске.", 200);
+        y = ui.AddTextRow(systemPage, $"Версия {AppVersion}", "Обновления проверяются автоматически при запуске.", 200);
         var updBtn = StyledButton("Проверить обновления");
-        updBtn.SetBounds(s6.Width - 28 - 200 - 18, GetPanelHeight(s6) - 2, 200, 36);
+        updBtn.SetBounds(systemPage.Width - 28 - 200 - 18, GetPanelHeight(systemPage) - 2, 200, 36);
         updBtn.Click += async (_, _) => await CheckUpdate(interactive: true);
-        s6.Controls.Add(updBtn);
-        AddPanelHeight(s6, Math.Max(y, 36) + 20);
-        y = ui.AddTextRow(s6, "Папка с темами", "Для своих картинок и тем.", 200);
+        systemPage.Controls.Add(updBtn);
+        AddPanelHeight(systemPage, Math.Max(y, 36) + 20);
+        y = ui.AddTextRow(systemPage, "Папка с темами", "Для своих картинок и тем.", 200);
         var folderBtn = StyledButton("Открыть папку");
-        folderBtn.SetBounds(s6.Width - 28 - 200 - 18, GetPanelHeight(s6) - 2, 200, 36);
+        folderBtn.SetBounds(systemPage.Width - 28 - 200 - 18, GetPanelHeight(systemPage) - 2, 200, 36);
         folderBtn.Click += (_, _) => Open(CONTENT);
-        s6.Controls.Add(folderBtn);
-        AddPanelHeight(s6, Math.Max(y, 36) + 20);
-        y = ui.AddTextRow(s6, "Новое окно настроек", "Окно 1.6 с каталогом, «Здоровьем ПК» и новостями.", 200);
+        systemPage.Controls.Add(folderBtn);
+        AddPanelHeight(systemPage, Math.Max(y, 36) + 20);
+        y = ui.AddTextRow(systemPage, "Новое окно настроек", "Окно 1.6 с каталогом, «Здоровьем ПК» и новостями.", 200);
         var new16Btn = StyledButton("Открыть новое");
-        new16Btn.SetBounds(s6.Width - 28 - 200 - 18, GetPanelHeight(s6) - 2, 200, 36);
+        new16Btn.SetBounds(systemPage.Width - 28 - 200 - 18, GetPanelHeight(systemPage) - 2, 200, 36);
         new16Btn.Click += ui.SwitchToNewUi;
-        s6.Controls.Add(new16Btn);
-        AddPanelHeight(s6, Math.Max(y, 36) + 20);
-        y = ui.AddTextRow(s6, "Магазин BRITEREX", SHOP_PHONE + " · " + SHOP_ADDR, 200);
+        systemPage.Controls.Add(new16Btn);
+        AddPanelHeight(systemPage, Math.Max(y, 36) + 20);
+        y = ui.AddTextRow(systemPage, "Магазин BRITEREX", SHOP_PHONE + " · " + SHOP_ADDR, 200);
         var aboutBtn = StyledButton("О программе");
-        aboutBtn.SetBounds(s6.Width - 28 - 200 - 18, GetPanelHeight(s6) - 2, 200, 36);
+        aboutBtn.SetBounds(systemPage.Width - 28 - 200 - 18, GetPanelHeight(systemPage) - 2, 200, 36);
         aboutBtn.Click += (_, _) => ShowAbout();
-        s6.Controls.Add(aboutBtn);
-        AddPanelHeight(s6, Math.Max(y, 36) + 20);
+        systemPage.Controls.Add(aboutBtn);
+        AddPanelHeight(systemPage, Math.Max(y, 36) + 20);
 
         ui.SelectTab(0);
         ui.HostForm.FormClosed += ui.HandleLogoFormClosed;
@@ -300,7 +300,7 @@ internal sealed partial class Program
 
     // -------------------------- саморазбор окна --------------------------
     static bool Selftest => selftestDir is not null;
-    static void St(string line)
+    static void SelftestLog(string line)
     {
         Log("SELFTEST " + line);
         try { File.AppendAllText(Path.Combine(selftestDir!, "selftest.txt"), line + Environment.NewLine); } catch { }

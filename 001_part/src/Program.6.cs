@@ -53,7 +53,7 @@ internal sealed partial class Program
     static int dataTickCounter = 0;
     static double lastGpu = 0d;
     static List<object> lastDrives = new List<object>();
-    static bool timers = false;
+    static bool timersStarted = false;
     static readonly LhmVisitor lhmVisitor = new LhmVisitor();
     static bool lhmTempLogged = false;
     static bool pushErrLogged = false;
@@ -63,7 +63,7 @@ internal sealed partial class Program
     static string lastCollectParts = "";
     static readonly Dictionary<string, (DateTime, object)> netDriveCache = new Dictionary<string, (DateTime, object)>();
     static readonly QualityGovernor qualityGovernor = new QualityGovernor();
-    static string qLastKey = "";
+    static string lastQualityKey = "";
     static readonly Color TEXT = Color.FromArgb(241, 243, 245);
     static readonly Color CARD2 = Color.FromArgb(32, 35, 47);
     static readonly Color LINE = Color.FromArgb(42, 45, 58);
@@ -297,7 +297,7 @@ internal sealed partial class Program
                 AcceptNews(File.ReadAllBytes(NewsCache), File.ReadAllBytes(NewsCache + ".sig"), "кэш");
             if (Selftest)
             {
-                St("новости из кэша: " + newsItems.Count + " (подпись проверена)");
+                SelftestLog("новости из кэша: " + newsItems.Count + " (подпись проверена)");
                 return;
             }
             // The fetch time is recorded before the request goes out. So a failed or rejected

@@ -196,7 +196,7 @@ sealed partial class Program
             card.Top = (Background.Height - card.Height) / 2;
         }
 
-        internal void OnBackgroundResize(object a, EventArgs b) => CenterCard();
+        internal void OnBackgroundResize(object sender, EventArgs e) => CenterCard();
     }
 
     private sealed class TaskbarSettingsState
@@ -281,12 +281,12 @@ sealed partial class Program
             delBtn.Enabled = !IsCustomColorSelected() && !IsBuiltInSelected();
         }
 
-        internal void OnPresetChanged(object a, EventArgs b) {
+        internal void OnPresetChanged(object sender, EventArgs e) {
             RefreshControlStates();
             SaveTaskbarSettings();
         }
 
-        internal void OnPickColorClick(object a, EventArgs b)
+        internal void OnPickColorClick(object sender, EventArgs e)
         {
             using var cd = new ColorDialog { Color = swatch.BackColor, FullOpen = true };
             if (cd.ShowDialog(Owner) != DialogResult.OK) return;
@@ -298,14 +298,14 @@ sealed partial class Program
         /// Dragging the slider only previews the change; nothing is saved here, the swatch MouseUp
         /// handler persists it once.
         /// </summary>
-        internal void OnOpacityChanged(object a, EventArgs b) {
+        internal void OnOpacityChanged(object sender, EventArgs e) {
             OpacityLabel.Text = "Непрозрачность: " + opSlider.Value + "%";
             ApplyCurrentPreset();
         }
 
-        internal void OnSwatchMouseUp(object a, MouseEventArgs b) => SaveTaskbarSettings();
+        internal void OnSwatchMouseUp(object sender, MouseEventArgs e) => SaveTaskbarSettings();
 
-        internal void OnSavePresetClick(object a, EventArgs b)
+        internal void OnSavePresetClick(object sender, EventArgs e)
         {
             string nm = nameBox.Text.Trim();
             if (nm == "") { Info("Введите имя пресета."); return; }
@@ -334,7 +334,7 @@ sealed partial class Program
             nameBox.Clear();
         }
 
-        internal void OnDeletePresetClick(object a, EventArgs b)
+        internal void OnDeletePresetClick(object sender, EventArgs e)
         {
             string nm = (string)combo.SelectedItem;
             var list = GetCustomPresets();
@@ -350,7 +350,7 @@ sealed partial class Program
             combo.SelectedItem = "Выключено";
         }
 
-        internal void OnAlignChanged(object a, EventArgs b)
+        internal void OnAlignChanged(object sender, EventArgs e)
         {
             var cfg = ReadConfig();
             // Index 1 of the alignment combo means centred; any other index is stored as false.
@@ -358,14 +358,14 @@ sealed partial class Program
             WriteConfig(cfg);
         }
 
-        internal void OnSmallIconsChanged(object a, EventArgs b)
+        internal void OnSmallIconsChanged(object sender, EventArgs e)
         {
             var cfg = ReadConfig();
             cfg["taskbarSmallIcons"] = smallIcons.Checked;
             WriteConfig(cfg);
         }
 
-        internal void OnRestartExplorerClick(object a, EventArgs b)
+        internal void OnRestartExplorerClick(object sender, EventArgs e)
         {
             try
             {
@@ -382,7 +382,7 @@ sealed partial class Program
             catch (Exception ex) { Log("restartBtn.Click FAIL: " + ex.Message); }
         }
 
-        internal void OnCloseClick(object a, EventArgs b) => Owner.Close();
+        internal void OnCloseClick(object sender, EventArgs e) => Owner.Close();
     }
 
     private sealed class UpdateConfigWriter

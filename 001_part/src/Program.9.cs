@@ -105,7 +105,7 @@ internal sealed partial class Program
             return t;
         }
 
-        internal VelveroCombo AddCombo2(Panel pg, string text, string sub, string[] items, int sel, Action<int> onChange, int w = 250)
+        internal VelveroCombo AddComboRow(Panel pg, string text, string sub, string[] items, int sel, Action<int> onChange, int w = 250)
         {
             int h = AddTextRow(pg, text, sub, w);
             var cb = new VelveroCombo { Left = pg.Width - 28 - w - 18, Top = GetPanelHeight(pg) - 2, Width = w };

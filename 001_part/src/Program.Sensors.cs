@@ -381,8 +381,8 @@ internal sealed partial class Program
             qualityBase = d.Level;
             var eff = QualityGovernor.Min(d.Level, qualityGovernor.Cap);
             var key = mode + "|" + QualityPolicy.LevelId(eff);
-            if (key == qLastKey) return;
-            qLastKey = key;
+            if (key == lastQualityKey) return;
+            lastQualityKey = key;
             Log("качество (" + why + "): " + QualityPolicy.ModeLabel(mode) + " → " + QualityPolicy.Label(eff) + " — "
                 + (eff != d.Level ? qualityGovernor.CapReason : d.Reason));
             if (ready) PushConfig();

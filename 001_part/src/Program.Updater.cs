@@ -352,8 +352,8 @@ partial class Program
     static void StartTimers()
     {
         // This guards against creating the timers and counters twice.
-        if (timers) return;
-        timers = true;
+        if (timersStarted) return;
+        timersStarted = true;
         InitLhmSafe();
         try
         {

@@ -45,7 +45,7 @@ public sealed class SensorsTests
             Assert.Equal("light", (string?)page["quality"]);
             Assert.Equal(1, (int)page["perfMode"]!);
         }
-        finally { EngineBase.Set("ecoMode", false); gov.Reset(); EngineBase.Set("qLastKey", ""); }
+        finally { EngineBase.Set("ecoMode", false); gov.Reset(); EngineBase.Set("lastQualityKey", ""); }
     }
 
     static JsonObject Arg(string[] lines, string call)
