@@ -170,7 +170,7 @@ internal static class GpuMonitor
             foreach (var d in Dxgi.Enumerate())
             {
                 if ((d.Flags & 2) != 0) continue;                       // DXGI_ADAPTER_FLAG_SOFTWARE — WARP/псевдоадаптер удалённого рабочего стола
-                if (d.VendorId == 0x1414) continue;                     // 0x1414 (Microsoft): WARP/Basic Render и драйвер экрана удалённого подключения
+                if (d.VendorId == GpuNames.VendorMicrosoft) continue;                     // 0x1414 (Microsoft): WARP/Basic Render и драйвер экрана удалённого подключения
                 // Duplicate LUIDs are skipped so that each physical adapter appears once.
                 if (found.Any(x => x.Luid == GpuCounters.LuidKey(d.LuidHigh, d.LuidLow))) continue;
                 found.Add(new GpuReading { Luid = GpuCounters.LuidKey(d.LuidHigh, d.LuidLow), Name = d.Description?.Trim() ?? "", VendorId = d.VendorId,

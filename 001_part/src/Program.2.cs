@@ -219,8 +219,7 @@ internal sealed partial class Program
 
     static Form StyledForm(string title, int w, int h)
     {
-        var f = FormDarkExt.WithDarkTitle(new Form { Text = title, ClientSize = new Size(w, h), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = BG, ForeColor = Color.White, Font = new Font("Segoe UI", 10f), Icon = appIcon, ShowInTaskbar = true, TopMost = true });
-        return f;
+        return FormDarkExt.WithDarkTitle(new Form { Text = title, ClientSize = new Size(w, h), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = BG, ForeColor = Color.White, Font = new Font("Segoe UI", 10f), Icon = appIcon, ShowInTaskbar = true, TopMost = true });
     }
     static Button StyledButton(string text, bool primary = false)
     {

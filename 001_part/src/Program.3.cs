@@ -28,8 +28,7 @@ sealed partial class Program
             if (page.detailsFor != null) catalogOpenDetail?.Invoke(page.detailsFor);
             return;
         }
-        var cfg0 = ReadConfig();
-        page.seen = ThemeCatalog.ReadSeen(cfg0);
+        page.seen = ThemeCatalog.ReadSeen(ReadConfig());
         page.themes = ThemeCatalog.Sort(LoadThemes(), page.seen);
         page.current = CurrentThemeId();
         page.engineV = new Version(AppVersion);
@@ -273,7 +272,7 @@ sealed partial class Program
                 {
                     ["id"] = s.Id, ["label"] = s.Label, ["hint"] = s.Hint,
                     ["perScreen"] = s.PerScreen,
-                    ["choices"] = new JsonArray(s.Choices.Select(c => (JsonNode)new JsonArray((JsonNode)c.Item1, (JsonNode)c.Item2)).ToArray())
+                    ["choices"] = new JsonArray(s.Choices.Select(c => (JsonNode)new JsonArray(c.value, c.label)).ToArray())
                 };
                 if (s.PerScreen)
                 {

@@ -29,93 +29,8 @@ sealed partial class Program
         }
     }
 
-    [Serializable]
     private sealed class SettingsActions
     {
-        public static UnhandledExceptionEventHandler UnhandledExceptionHandler;
-        public static ThreadExceptionEventHandler ThreadExceptionHandler;
-        public static EventHandler StartupHandler;
-        public static EventHandler ShutdownHandler;
-        public static EventHandler ThemeChangedHandler;
-        public static EventHandler ReloadHandler;
-        public static EventHandler ApplyHandler;
-        public static EventHandler ResetHandler;
-        public static EventHandler RefreshHandler;
-        public static EventHandler OpenFolderHandler;
-        public static EventHandler PauseHandler;
-        public static EventHandler ResumeHandler;
-        public static EventHandler SelectionChangedHandler;
-        public static EventHandler ValueChangedHandler;
-        public static EventHandler EnabledChangedHandler;
-        public static EventHandler VisibleChangedHandler;
-        public static FormClosingEventHandler FormClosingHandler;
-        public static EventHandler LoadedHandler;
-        public static Func<MonitorRect, string> MonitorLabelFunc;
-        public static Func<MonitorRect, string> MonitorTitleFunc;
-        public static Func<MonitorRect, string> MonitorDescriptionFunc;
-        public static Func<int, int> IntMapFunc;
-        public static EventHandler ClickHandler;
-        public static EventHandler DoubleClickHandler;
-        public static ThreadStart ThreadStartHandler;
-        public static EventHandler ResizeHandler;
-        public static EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompletedHandler;
-        public static LinkLabelLinkClickedEventHandler LinkClickedHandler;
-        public static EventHandler TimerTickHandler;
-        public static EventHandler MouseHandler;
-        public static EventHandler KeyHandler;
-        public static EventHandler TextChangedHandler;
-        public static EventHandler CheckedChangedHandler;
-        public static Action<JsonObject> JsonConfigAction;
-        public static EventHandler PaintHandler;
-        public static Func<LibreHardwareMonitor.Hardware.Computer> ComputerFactory;
-        public static Action<Task<LibreHardwareMonitor.Hardware.Computer>> ComputerTaskAction;
-        public static Func<GpuReading, bool> GpuDiscreteFunc;
-        public static Func<GpuReading, string> GpuNameFunc;
-        public static Func<QualityHardware.Gpu, JsonNode> GpuJsonFunc;
-        public static Func<GpuReading, double> GpuLoadFunc;
-        public static Action RefreshAction;
-        public static EventHandler ActivatedHandler;
-        public static Action<int> SetPerfModeAction;
-        public static Action<bool> SetShowTempAction;
-        public static Action<int> SetGaugeStyleAction;
-        public static Action<int> SetClockFontAction;
-        public static Action<int> SetWordFontAction;
-        public static Action<bool> SetShowNameAction;
-        public static Action<bool> SetClubNeonAction;
-        public static Action<bool> SetShowLogoRingAction;
-        public static EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStartingHandler;
-        public static EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowHandler;
-        public static Func<(string Id, string Name), JsonNode> ThemeTupleJsonFunc;
-        public static Func<string, JsonNode> StringJsonFunc;
-        public static Func<string, JsonNode> ConfigJsonFunc;
-        public static Func<string, JsonNode> ContentJsonFunc;
-        public static Func<string, bool> StringPredicate;
-        public static Func<JsonNode, string> JsonToStringFunc;
-        public static Func<GpuReading, int, string> GpuIndexLabelFunc;
-        public static EventHandler AfterLayoutHandler;
-        public static Func<ThemeInfo, bool> ThemePredicate;
-        public static Func<ThemeInfo, string> ThemeNameFunc;
-        public static Func<PalettePreset, string> PresetNameFunc;
-        public static Func<string, bool> IsValidIdPredicate;
-        public static Func<ThemeInfo, string> ThemeLabelFunc;
-        public static EventHandler BackgroundResizeHandler;
-        public static EventHandler ListChangedHandler;
-        public static Func<ThemeInfo, bool> ThemeFilterPredicate;
-        public static EventHandler ShownHandler;
-        public static Action<bool> ToggleAction;
-        public static EventHandler SizeChangedHandler;
-        public static EventHandler PreviewHandler;
-        public static EventHandler CloseHandler;
-        public static Func<MonitorRect, int, string> MonitorIndexFunc;
-        public static Func<KeyValuePair<string, JsonNode>, string> KeyValueStringFunc;
-        public static Func<Button, int> ButtonIndexFunc;
-        public static Func<ThemeInfo, bool> ThemeFavoritePredicate;
-        public static Func<HealthItem, JsonNode> HealthJsonFunc;
-        public static EventHandler DragEnterHandler;
-        public static EventHandler DragDropHandler;
-        public static Func<JsonNode, string> NodeTextFunc;
-        public static Func<string, bool> HasStringPredicate;
-
         public static readonly SettingsActions Instance = new SettingsActions();
 
         internal bool IsDiscreteGpu(GpuReading a) => a.Discrete;
@@ -154,14 +69,11 @@ sealed partial class Program
         public Form Window;
         public Label StatusLabel;
         public string err;
-        public Action<string> ReportProgress;
-        public Action InstallAction;
 
         internal async void OnInstallClick(object s, EventArgs e)
         {
-            // The install runs on a pool thread so the dialog keeps painting; the delegate is
-            // created once and reused if the button is pressed again.
-            await Task.Run(InstallAction ?? (InstallAction = RunInstall));
+            // The install runs on a pool thread so the dialog keeps painting.
+            await Task.Run(RunInstall);
             // Runs back on the UI context after the await, so the window closes whether the
             // install succeeded or recorded an error in err.
             Window.Close();
@@ -171,7 +83,7 @@ sealed partial class Program
         {
             // Any exception is caught here and stored in err rather than escaping the pool thread,
             // so the caller can tell failure from success after the await.
-            try { DoInstall(ReportProgress ?? (ReportProgress = ShowProgress)); }
+            try { DoInstall(ShowProgress); }
             catch (Exception ex) { err = ex.ToString(); Log("install FAIL: " + ex); }
         }
 
@@ -410,8 +322,6 @@ sealed partial class Program
         public Panel step1;
         public Form Owner;
         public string detailsFor;
-        public Func<ThemeInfo, bool> ThemeMatchFilter;
-        public Func<ThemeInfo, bool> ThemeSecondaryFilter;
 
         /// <summary>
         /// Read into a memory stream that lives as long as the image (GDI+ reads from it while
@@ -449,7 +359,7 @@ sealed partial class Program
             }
 
             cards.Clear();
-            foreach (var t in themes.Where(ThemeMatchFilter ?? (ThemeMatchFilter = MatchesFilter)))
+            foreach (var t in themes.Where(MatchesFilter))
             {
                 var click = new CardClickState { Host = this };
                 // Locked themes still get a card, shown with a "no" cursor; SelectTheme refuses

@@ -431,7 +431,7 @@ internal sealed partial class Program
                         Caption = preset.Name,
                         Tag = preset.Id,
                         Selected = preset.Id == effective,
-                        Swatch = preset.Swatch.Select<string, Color>(HexColor).ToList(),
+                        Swatch = preset.Swatch.Select(HexColor).ToList(),
                     };
                     try
                     {
@@ -471,7 +471,7 @@ internal sealed partial class Program
                     custom.menu = new ContextMenuStrip
                     {
                         Renderer = new DarkMenuRenderer(),
-                        BackColor = Color.FromArgb(24, 26, 36),
+                        BackColor = CARD,
                         ForeColor = TEXT,
                         ShowImageMargin = false,
                     };

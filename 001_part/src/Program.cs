@@ -394,7 +394,6 @@ internal sealed partial class Program
         try
         {
             web.Visible = false;
-            var cyan = ACCENT;
             var bg = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.FromArgb(10, 10, 14) };
             var card = new Panel { Width = 560, Height = 300, BackColor = System.Drawing.Color.FromArgb(20, 20, 28) };
             var img = LoadLogoImage();
@@ -403,7 +402,7 @@ internal sealed partial class Program
             card.Controls.Add(logo);
             card.Controls.Add(new Label { Text = SHOP_NAME, Top = 132, Left = 0, Width = card.Width, Height = 26, ForeColor = System.Drawing.Color.White, Font = new System.Drawing.Font("Segoe UI", 14f, System.Drawing.FontStyle.Bold), TextAlign = System.Drawing.ContentAlignment.MiddleCenter });
             card.Controls.Add(new Label { Text = t, Top = 164, Left = 32, Width = card.Width - 64, Height = 74, ForeColor = System.Drawing.Color.FromArgb(210, 210, 218), Font = new System.Drawing.Font("Segoe UI", 10.5f), TextAlign = System.Drawing.ContentAlignment.TopCenter });
-            card.Controls.Add(new Label { Text = "Ctrl + Alt + Q — выход", Top = card.Height - 34, Left = 0, Width = card.Width, Height = 22, ForeColor = cyan, Font = new System.Drawing.Font("Segoe UI Semibold", 9.5f), TextAlign = System.Drawing.ContentAlignment.MiddleCenter });
+            card.Controls.Add(new Label { Text = "Ctrl + Alt + Q — выход", Top = card.Height - 34, Left = 0, Width = card.Width, Height = 22, ForeColor = ACCENT, Font = new System.Drawing.Font("Segoe UI Semibold", 9.5f), TextAlign = System.Drawing.ContentAlignment.MiddleCenter });
             bg.Controls.Add(card);
             bg.Resize += (_, __) => card.Location = new System.Drawing.Point((bg.Width - card.Width) / 2, (bg.Height - card.Height) / 2);
             form.Controls.Add(bg);
@@ -423,7 +422,7 @@ internal sealed partial class Program
             {
                 if (form != null && !form.IsDisposed && form.IsHandleCreated)
                 {
-                    var root = GetAncestor(form.Handle, 1u); // GA_PARENT
+                    var root = GetAncestor(form.Handle, GA_PARENT);
                     if (root == IntPtr.Zero || root == GetDesktopWindow()) root = GetParent(form.Handle);
                     if (root != IntPtr.Zero && IsWindow(root) && WorkerWClassifier.IsDesktopHostClass(ClassNameOf(root)))
                     {
@@ -510,7 +509,7 @@ internal sealed partial class Program
                         if (m == WM_MOUSEWHEEL)
                         {
                             IntPtr lp = (IntPtr)(((info.pt.Y & 0xffff) << 16) | (info.pt.X & 0xffff));
-                            IntPtr wp = (IntPtr)(((uint)info.mouseData & 0xFFFF0000));
+                            IntPtr wp = (IntPtr)(info.mouseData & 0xFFFF0000);
                             PostMessage(renderHwnd, (uint)m, wp, lp);
                         }
                         else
