@@ -1,5 +1,5 @@
 // Заглушка вместо LibreHardwareMonitorLib (пространство LibreHardwareMonitor.Hardware). Это НЕ настоящая
-// библиотека: драйвера нет, только то, что вызывает 001_part/src. Open() находит датчики температуры там,
+// библиотека: драйвера нет, только то, что вызывает SylaNo/src. Open() находит датчики температуры там,
 // где ОС отдаёт их без драйвера — в Linux /sys/class/hwmon; в другом месте оборудования нет.
 namespace LibreHardwareMonitor.Hardware
 {

@@ -1,6 +1,6 @@
 // Заглушка вместо ядра Edge WebView2 (Microsoft.Web.WebView2.Core из пакета Microsoft.Web.WebView2 1.0.3179.45).
 // Это НЕ настоящая библиотека: браузера нет, скрипты не выполняются. Собирается в движок там, где
-// настоящего рантайма нет (UseRealWebView2 != true). Только то, что вызывает 001_part/src, с теми же
+// настоящего рантайма нет (UseRealWebView2 != true). Только то, что вызывает SylaNo/src, с теми же
 // именами и сигнатурами, что в пакете.
 using System.Drawing.Imaging;
 using System.Text.Json;

@@ -1,6 +1,6 @@
 // Заглушка вместо WinForms-контрола Edge WebView2 (Microsoft.Web.WebView2.WinForms из пакета
 // Microsoft.Web.WebView2 1.0.3179.45). Это НЕ настоящая библиотека: обычный Control без браузера,
-// см. CoreWebView2.cs рядом. Только то, что вызывает 001_part/src.
+// см. CoreWebView2.cs рядом. Только то, что вызывает SylaNo/src.
 using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms
