@@ -1,8 +1,6 @@
 using LibreHardwareMonitor.Hardware;
 
-/// <summary>Обходит иерархию LibreHardwareMonitor (Accept-паттерн). Вынесен
-/// отдельно, чтобы Program.cs оставался скриптом верхнего уровня — в нём
-/// классы не объявляются.</summary>
+/// <summary>Обходит иерархию LibreHardwareMonitor (посетитель IVisitor) и обновляет каждое устройство.</summary>
 sealed class LhmVisitor : IVisitor
 {
     public void VisitComputer(IComputer c) => c.Traverse(this);

@@ -77,12 +77,12 @@ internal sealed partial class Program
         }
 
         // Подпись строки (и пояснение под ней); возвращает занятую высоту.
-        internal int AddTextRow(Panel pg, string text, string sub, int right)
+        internal int AddTextRow(Panel pg, string text, string sub, int controlWidth)
         {
             int y = GetPanelHeight(pg);
             // The width leaves room for the control on the right; with a 46-pixel toggle on a
             // 600-wide page it is 600-56-46-30 = 468.
-            int w = pg.Width - 56 - right - 18 - 12;
+            int w = pg.Width - 56 - controlWidth - 18 - 12;
             int h = TextH(text, HostForm.Font, w);
             pg.Controls.Add(new Label { Text = text, Left = 28, Top = y, Width = w, Height = h, ForeColor = TEXT });
             if (string.IsNullOrEmpty(sub)) return h;

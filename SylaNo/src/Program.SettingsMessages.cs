@@ -15,7 +15,6 @@ using SylaNo.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
-using LhMonitor = LibreHardwareMonitor.Hardware;
 
 sealed partial class Program
 {

@@ -562,9 +562,9 @@ internal sealed partial class Program
 
     internal static void AddPanelHeight(Panel pg, int h) => pg.Tag = GetPanelHeight(pg) + h;
 
-    static void SaveControlBitmap(string name, ref CatalogState state)
+    // Снимок классического окна в самопроверке.
+    static void SaveControlBitmap(string name, Form form)
     {
-        var form = state.CatalogForm;
         using var bmp = new Bitmap(form.Width, form.Height);
         form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
         bmp.Save(Path.Combine(selftestDir, name));
