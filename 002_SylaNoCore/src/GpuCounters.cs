@@ -27,7 +27,7 @@ public static class GpuCounters
     /// Drops the "0x" prefix and uppercases the hex, so "0x0000abcd" and "0x0000ABCD" give one key,
     /// in the same form LuidKey produces.
     /// </summary>
-    static string Norm(string a, string b) => $"0x{a[2..].ToUpperInvariant()}_0x{b[2..].ToUpperInvariant()}";
+    static string NormalizeLuid(string high, string low) => $"0x{high[2..].ToUpperInvariant()}_0x{low[2..].ToUpperInvariant()}";
 
     public static bool TryParseEngine(string instance, out string luid, out string engine, out string engType)
     {
@@ -35,10 +35,10 @@ public static class GpuCounters
         if (string.IsNullOrEmpty(instance)) return false;
         var m = EngineRe.Match(instance);
         if (!m.Success) return false;
-        luid = Norm(m.Groups[1].Value, m.Groups[2].Value);
+        luid = NormalizeLuid(m.Groups[1].Value, m.Groups[2].Value);
         // The key keeps the phys and eng numbers, so samples for the same engine add up while
         // samples for different engines stay apart.
-        engine = $"{luid}_p{m.Groups[3].Value}_e{m.Groups[4].Value}"; // адаптер_процесс_движок
+        engine = $"{luid}_p{m.Groups[3].Value}_e{m.Groups[4].Value}"; // адаптер_phys_движок
         engType = m.Groups[5].Value;
         return true;
     }
@@ -49,7 +49,7 @@ public static class GpuCounters
         if (string.IsNullOrEmpty(instance)) return false;
         var m = AdapterRe.Match(instance);
         if (!m.Success) return false;
-        luid = Norm(m.Groups[1].Value, m.Groups[2].Value);
+        luid = NormalizeLuid(m.Groups[1].Value, m.Groups[2].Value);
         return true;
     }
 
@@ -67,7 +67,7 @@ public static class GpuCounters
             if (!TryParseEngine(s.Key, out var luid, out var engine, out _)) continue;
             best.TryGetValue(engine, out var v);
             // Example: instances at 30 and 50 on the same engine give 80, and at 70 and 60 give
-            // 130, which line 64 caps at 100.
+            // 130, which the cap below limits to 100.
             best[engine] = v + s.Value;
             luidOf[engine] = luid;
         }

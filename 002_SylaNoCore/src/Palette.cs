@@ -45,15 +45,15 @@ public static class ThemePalettes
     /// <summary>Читает пресеты темы (не более 8). Item2 — разрешён ли custom (только при наличии пресетов).</summary>
     public static (List<PalettePreset>, bool) Parse(JsonObject? theme)
     {
-        var outp = new List<PalettePreset>();
-        var allow = false;
+        var presets = new List<PalettePreset>();
+        var customAllowed = false;
         try
         {
             // Without a palettes object or a presets array, the result is no presets and custom is
             // not allowed.
-            if (theme?[ConfigKey] is not JsonObject p) return (outp, false);
-            allow = JsonConfig.GetBool(p, "custom", false);
-            if (p["presets"] is not JsonArray arr) return (outp, false);
+            if (theme?[ConfigKey] is not JsonObject p) return (presets, false);
+            customAllowed = JsonConfig.GetBool(p, "custom", false);
+            if (p["presets"] is not JsonArray arr) return (presets, false);
             foreach (var node in arr)
             {
                 if (node is not JsonObject o) continue;
@@ -61,7 +61,7 @@ public static class ThemePalettes
                 // Presets with an invalid id are dropped, and so is a repeated id. The first
                 // occurrence wins, and duplicates do not count toward the limit of 8.
                 if (!IdRe.IsMatch(id ?? "")) continue;                       // небезопасный id → пропуск
-                if (outp.Any(x => x.Id == id)) continue;                    // дедуп
+                if (presets.Any(x => x.Id == id)) continue;                    // дедуп
                 var pr = new PalettePreset
                 {
                     Id = id!,
@@ -95,13 +95,13 @@ public static class ThemePalettes
                         if (IsHexColor(sc) && pr.Swatch.Count < 4) pr.Swatch.Add(sc!.ToLowerInvariant());
                     }
                 }
-                outp.Add(pr);
-                if (outp.Count >= 8) break;
+                presets.Add(pr);
+                if (presets.Count >= 8) break;
             }
         }
         catch { /* битый theme.json → нет пресетов */ }
         // Custom is allowed only when at least one preset survived parsing.
-        return (outp, allow && outp.Count > 0);
+        return (presets, customAllowed && presets.Count > 0);
     }
 
     /// <summary>

@@ -112,7 +112,7 @@ public static class QualityPolicy
     public static bool IsWeakDiscrete(string? name) => !string.IsNullOrEmpty(name) && WeakDiscrete.IsMatch(name);
 
     /// <summary>Аппаратное решение для режима «Авто».</summary>
-    public static QualityDecision DecideHardware(QualityHardware? hw, int batteryMode = 0)
+    public static QualityDecision DecideHardware(QualityHardware? hw, int batteryMode = PowerPolicy.Eco)
     {
         if (hw == null) hw = new QualityHardware();
         var gpus = hw.Gpus ?? new List<QualityHardware.Gpu>();
@@ -122,15 +122,15 @@ public static class QualityPolicy
                        .OrderByDescending(g => IsWeakDiscrete(g.Name) ? 0 : 1)
                        .ThenByDescending(g => g.VramGB)
                        .FirstOrDefault();
-        var just = gpus.FirstOrDefault(g => !g.Discrete);
+        var integrated = gpus.FirstOrDefault(g => !g.Discrete);
         var gpuName = best != null ? GpuNames.Short(best.Name)
-                    : just != null ? GpuNames.Short(just.Name) : "";
+                    : integrated != null ? GpuNames.Short(integrated.Name) : "";
 
         // Power state is checked before any hardware check. On battery the result is Light only
-        // when batteryMode is 2, and Off otherwise.
+        // when batteryMode is AsMains, and Off otherwise.
         if (hw.OnBattery)
         {
-            if (batteryMode == 2)
+            if (batteryMode == PowerPolicy.AsMains)
                 return new QualityDecision
                 {
                     Level = QualityLevel.Light,
@@ -296,7 +296,7 @@ public sealed class QualityGovernor
         }
         // Recovery only runs while the cap is below the base level and not sticky. It moves up one
         // step at a time.
-        if ((int)Cap < (int)baseLevel && !Sticky)
+        if (Cap < baseLevel && !Sticky)
         {
             if (gpuLoad < GpuCalmPct && cpuLoad < CpuCalmPct)
             {
@@ -307,7 +307,7 @@ public sealed class QualityGovernor
                 {
                     Cap = Cap == QualityLevel.Off ? QualityLevel.Light : QualityLevel.Max;
                     // The reason is cleared only once the cap again reaches the base level.
-                    CapReason = (int)Cap >= (int)baseLevel ? "" : CapReason;
+                    CapReason = Cap >= baseLevel ? "" : CapReason;
                     _calmSince = DateTime.MinValue;
                     return true;
                 }

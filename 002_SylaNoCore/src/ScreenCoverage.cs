@@ -12,7 +12,7 @@ namespace SylaNo.Core;
 public static class ScreenCoverage
 {
     /// <summary>Pixels of slack: a full-screen window is not guaranteed to
-    /// match the virtual screen bounds to the pixel (DPI, rounding).</summary>
+    /// match the screen bounds to the pixel (DPI, rounding).</summary>
     public const int DefaultTolerance = 8;
 
     /// <summary>A rectangle, GDI-style: Right/Bottom are exclusive.</summary>
@@ -34,25 +34,25 @@ public static class ScreenCoverage
         public int Height => Bottom - Top;
     }
 
-    /// <summary>True when <paramref name="window"/> covers <paramref name="virtualScreen"/>
+    /// <summary>True when <paramref name="window"/> covers <paramref name="screen"/>
     /// from edge to edge (within <paramref name="tolerance"/>).</summary>
-    public static bool CoversWholeVirtualScreen(Rect window, Rect virtualScreen, int tolerance = DefaultTolerance)
+    public static bool CoversWholeScreen(Rect window, Rect screen, int tolerance = DefaultTolerance)
     {
         // A zero or negative size means an empty or inverted rect, and an empty window must never
         // read as covering.
         if (window.Width <= 0 || window.Height <= 0)
             return false;
-        // With an empty virtual screen, any window would pass the edge test, so treat it as not
+        // With an empty screen, any window would pass the edge test, so treat it as not
         // covered.
-        if (virtualScreen.Width <= 0 || virtualScreen.Height <= 0)
+        if (screen.Width <= 0 || screen.Height <= 0)
             return false;
 
         // Tolerance loosens every edge outward, so with tolerance 8 and a screen spanning 0..1920,
         // a window spanning 6..1915 still counts as covering.
-        return window.Left <= virtualScreen.Left + tolerance
-            && window.Top <= virtualScreen.Top + tolerance
-            && window.Right >= virtualScreen.Right - tolerance
-            && window.Bottom >= virtualScreen.Bottom - tolerance;
+        return window.Left <= screen.Left + tolerance
+            && window.Top <= screen.Top + tolerance
+            && window.Right >= screen.Right - tolerance
+            && window.Bottom >= screen.Bottom - tolerance;
     }
 
     /// <summary>Desktop host / shell surfaces that must never count as a

@@ -18,12 +18,12 @@ public sealed class ThemeQuality
     /// строка обрезается до 160 символов.</summary>
     public static JsonObject Sanitize(JsonObject o)
     {
-        var outO = new JsonObject();
-        if (o == null) return outO;
+        var clean = new JsonObject();
+        if (o == null) return clean;
         foreach (var kv in o)
         {
             // The cap counts kept keys only, so skipped keys do not use up the 24 slots.
-            if (outO.Count >= 24) break;
+            if (clean.Count >= 24) break;
             if (!Regex.IsMatch(kv.Key, @"^[a-zA-Z0-9_]{1,24}$")) continue;
             // Objects, arrays and null values are dropped; only plain JSON values pass.
             if (kv.Value is not JsonValue v) continue;
@@ -33,12 +33,12 @@ public sealed class ThemeQuality
             if (k == System.Text.Json.JsonValueKind.String)
             {
                 var s = v.ToString();
-                outO[kv.Key] = s.Length > 160 ? s[..160] : s;
+                clean[kv.Key] = s.Length > 160 ? s[..160] : s;
             }
             else if (k == System.Text.Json.JsonValueKind.Number || k == System.Text.Json.JsonValueKind.True || k == System.Text.Json.JsonValueKind.False)
-                outO[kv.Key] = v.DeepClone();
+                clean[kv.Key] = v.DeepClone();
         }
-        return outO;
+        return clean;
     }
 
     /// <summary>
@@ -58,9 +58,9 @@ public sealed class ThemeQuality
                 // Declared is set as soon as a quality object exists, even if all its levels are
                 // empty or invalid.
                 q.Declared = true;
-                if (qj["max"] is JsonObject m) { q.MaxFps = Fps(m); q.MaxDoes = Clip(JsonConfig.GetString(m, "does", "")); q.MaxParams = Sanitize(m); }
-                if (qj["light"] is JsonObject gl) { q.LightFps = Fps(gl); q.LightDoes = Clip(JsonConfig.GetString(gl, "does", "")); q.LightParams = Sanitize(gl); }
-                if (qj["off"] is JsonObject of) { q.OffDoes = Clip(JsonConfig.GetString(of, "does", "")); q.OffParams = Sanitize(of); }
+                if (qj["max"] is JsonObject max) { q.MaxFps = Fps(max); q.MaxDoes = Clip(JsonConfig.GetString(max, "does", "")); q.MaxParams = Sanitize(max); }
+                if (qj["light"] is JsonObject light) { q.LightFps = Fps(light); q.LightDoes = Clip(JsonConfig.GetString(light, "does", "")); q.LightParams = Sanitize(light); }
+                if (qj["off"] is JsonObject off) { q.OffDoes = Clip(JsonConfig.GetString(off, "does", "")); q.OffParams = Sanitize(off); }
             }
         }
         catch { }

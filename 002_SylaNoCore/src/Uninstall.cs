@@ -52,8 +52,7 @@ public static class Uninstaller
         {
             // Each firewall rule is its own step with id "firewall:" plus the rule name, so one
             // failing rule does not hide the others.
-            var local = rule;
-            Step(ops, done, StepFirewallPrefix + local, () => ops.DeleteFirewallRule(local));
+            Step(ops, done, StepFirewallPrefix + rule, () => ops.DeleteFirewallRule(rule));
         }
 
         Step(ops, done, StepResetTaskbar, () => ops.ResetTaskbarStyle());

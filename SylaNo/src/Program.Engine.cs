@@ -407,7 +407,7 @@ internal sealed partial class Program
                 for (int i = 0; i < monitors.Count; i++)
                 {
                     var m = monitors[i];
-                    if (ScreenCoverage.CoversWholeVirtualScreen(w, new ScreenCoverage.Rect(m.X, m.Y, m.X + m.W, m.Y + m.H))) paused.Add(i);
+                    if (ScreenCoverage.CoversWholeScreen(w, new ScreenCoverage.Rect(m.X, m.Y, m.X + m.W, m.Y + m.H))) paused.Add(i);
                 }
             }
             bool all = monitors.Count > 0 && paused.Count == monitors.Count;

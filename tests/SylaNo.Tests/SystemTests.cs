@@ -105,9 +105,9 @@ public class SystemTests
     public void ScreenCoverage_FullscreenWithinToleranceButNeverDesktopHost()
     {
         var vs = new ScreenCoverage.Rect(0, 0, 1920, 1080);
-        Assert.True(ScreenCoverage.CoversWholeVirtualScreen(new ScreenCoverage.Rect(6, 0, 1915, 1080), vs));
-        Assert.False(ScreenCoverage.CoversWholeVirtualScreen(new ScreenCoverage.Rect(10, 0, 1920, 1080), vs));
-        Assert.False(ScreenCoverage.CoversWholeVirtualScreen(new ScreenCoverage.Rect(0, 0, 0, 0), new ScreenCoverage.Rect(0, 0, 0, 0)));
+        Assert.True(ScreenCoverage.CoversWholeScreen(new ScreenCoverage.Rect(6, 0, 1915, 1080), vs));
+        Assert.False(ScreenCoverage.CoversWholeScreen(new ScreenCoverage.Rect(10, 0, 1920, 1080), vs));
+        Assert.False(ScreenCoverage.CoversWholeScreen(new ScreenCoverage.Rect(0, 0, 0, 0), new ScreenCoverage.Rect(0, 0, 0, 0)));
         Assert.True(ScreenCoverage.IsNeverCoveringClass("WorkerW"));
         Assert.False(ScreenCoverage.IsNeverCoveringClass("UnrealWindow"));
     }
