@@ -16,8 +16,8 @@ public static class ConfigText
         // null check.
         if (s == null) return string.Empty;
         var sb = new StringBuilder();
-        // Every line, including the last, gets a trailing '\n'. For example, "a // x" becomes "a
-        // \n". Any '\r' before the split stays in the text.
+        // Every line, including the last, gets a trailing '\n'. For example, "a // x" becomes
+        // "a \n". Any '\r' before the split stays in the text.
         foreach (var line in s.Split('\n'))
         {
             // The cut is made at the first "//" outside a string; inside one, '\' skips the next
