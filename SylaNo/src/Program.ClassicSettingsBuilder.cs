@@ -169,20 +169,20 @@ internal sealed partial class Program
             try { curImg?.Dispose(); } catch { }
         }
 
-        internal void SetShowTemp(bool v) => UpdateConfig(x => x["showTemp"] = v);
+        internal void SetShowTemp(bool v) => UpdateConfig(x => x["showTemp"] = v, false);
 
-        internal void SetShowGraphs(bool v) => UpdateConfig(x => x["showGraphs"] = v);
+        internal void SetShowGraphs(bool v) => UpdateConfig(x => x["showGraphs"] = v, false);
 
-        internal void SetTileMetricCpu(int v) => UpdateConfig(x => x["tileMetricCpu"] = v);
+        internal void SetTileMetricCpu(int v) => UpdateConfig(x => x["tileMetricCpu"] = v, false);
 
-        internal void SetTileMetricGpu(int v) => UpdateConfig(x => x["tileMetricGpu"] = v);
+        internal void SetTileMetricGpu(int v) => UpdateConfig(x => x["tileMetricGpu"] = v, false);
 
         internal void SetClickThrough(bool v) => UpdateConfig(x => x["clickThrough"] = v, true);
 
         internal void SetMainScreen(int v)
         {
             // Index 0 stands for "auto"; any other index is stored one lower, e.g. 2 becomes "1".
-            UpdateConfig(x => x["mainScreen"] = v == 0 ? "auto" : (v - 1).ToString());
+            UpdateConfig(x => x["mainScreen"] = v == 0 ? "auto" : (v - 1).ToString(), false);
             map.Main = MainMonitorIndex();
             map.Invalidate();
             PushScreens();
@@ -196,12 +196,12 @@ internal sealed partial class Program
                 // Marks the mode as the user's choice and sets quality from it in the same write.
                 x["perfModeUser"] = true;
                 x["quality"] = QualityPolicy.FromPerf(v);
-            });
+            }, false);
         }
 
         internal void SetBatteryMode(int v)
         {
-            UpdateConfig(x => x["batteryMode"] = v);
+            UpdateConfig(x => x["batteryMode"] = v, false);
             CheckPowerSource();
         }
 
